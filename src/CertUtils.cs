@@ -4,6 +4,7 @@ using Org.BouncyCastle.Asn1.X509;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
+using X509Extension = Org.BouncyCastle.Asn1.X509.X509Extension;
 
 namespace BridaZo.Browser.Extension
 {

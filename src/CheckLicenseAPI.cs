@@ -41,7 +41,7 @@ namespace BridaZo.Browser.Extension
             }
             catch (HttpRequestException httpEx)
             {
-                RetObj.TxnOutcome = $"{httpEx.Message} - {httpEx.HttpRequestError} - {httpEx.InnerException?.Message}";
+                RetObj.TxnOutcome = $"{httpEx.Message} - {httpEx.InnerException?.Message}";
             }
 
             return RetObj;

@@ -20,6 +20,7 @@ public class Program
 	public static string UserSettingsFile = Path.Combine(AppDataPath, "UserSettings.json");
 	private static string nonce = "";
 	public static string UsersBrowser = "";
+	public static string AppName = "BridaZo Browser Extension";
 	public static Org.BouncyCastle.X509.X509CertificateParser BCX509CertParser = new Org.BouncyCastle.X509.X509CertificateParser();
 	public static UserSettings LoadedUserSettings = new UserSettings();
 
@@ -534,10 +535,10 @@ public class Program
 			SelCertResp selCertResp = ShowOrSelectCert.SelCertByThumbPrintOrShowUI(CertThumbPrint, X509RevokeMode, false, X509KeyUsageFlags.DigitalSignature);
 			if (selCertResp.IsSuccess)
 			{
-				PdfPKCS7 pdfPKCS7 = new PdfPKCS7([BCX509CertParser.ReadCertificate(selCertResp.SelCertficate.RawData)], hashAlgorithm);
-				byte[] authenticatedAttributeBytes = pdfPKCS7.GetAuthenticatedAttributeSet(FirstHash).GetEncoded("DER");
-				byte[] SignedHash = CertUtils.SignData(authenticatedAttributeBytes, selCertResp.SelCertficate, hashAlgorithm);
-				responseData.TxnOutcome = Convert.ToBase64String(pdfPKCS7.GetEncodedPKCS7(SignedHash, FirstHash, "1.2.840.113549.1.1.1"));
+				PKCS7 pdfPKCS7 = new PKCS7([BCX509CertParser.ReadCertificate(selCertResp.SelCertficate.RawData)], hashAlgorithm);
+				Org.BouncyCastle.Asn1.DerSet authenticatedAttributeSet = pdfPKCS7.GetAuthenticatedAttributeSet(FirstHash, hashAlgorithm, null);
+				byte[] SignedHash = CertUtils.SignData(authenticatedAttributeSet.GetEncoded("DER"), selCertResp.SelCertficate, hashAlgorithm);
+				responseData.TxnOutcome = Convert.ToBase64String(pdfPKCS7.GetEncodedPKCS7(SignedHash, authenticatedAttributeSet, "1.2.840.113549.1.1.1", null));
 				responseData.IsSuccess = true;
 			}
 			else
@@ -795,9 +796,9 @@ public class Program
 				SDHostType = "Win.NET6",
 				UpdateCheckedOn = LoadedUserSettings?.UpdateCheckedOn
 			};
-			if (nint.Size == 8)
+			if (IntPtr.Size == 8)
 				hostDetails.OSPlatform = "64 Bit";
-			else if (nint.Size == 4)
+			else if (IntPtr.Size == 4)
 				hostDetails.OSPlatform = "32 Bit";
 			responseData.TxnOutcome = JsonSerializer.Serialize(hostDetails);
 		}

@@ -2,12 +2,6 @@ namespace BridaZo.Browser.Extension
 {
     using System.Security.Cryptography.X509Certificates;
 
-    public struct TxnResp
-    {
-        public bool IsSuccess { get; set; }
-        public string TxnOutcome { get; set; }
-    }
-
     public class ShowOrSelectCert
     {
 

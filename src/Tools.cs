@@ -37,6 +37,10 @@ namespace BridaZo.Browser.Extension
         {
             System.IO.File.AppendAllText(LogFile, $"{System.DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss")}  {message}{Environment.NewLine}");
         }
+        public static string GetStackTrace(Exception ex)
+        {
+            return ex.StackTrace ?? "";
+        }
         public static void RemoveOldLogs()
         {
             try

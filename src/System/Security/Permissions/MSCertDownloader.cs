@@ -151,8 +151,9 @@ namespace BridaZo.Browser.Extension
                 strImportCertPL = Encoding.UTF8.GetString(System.Convert.FromBase64String(strImportCertPL));
                 var importCertPL = System.Text.Json.JsonSerializer.Deserialize<ImportCertReq>(strImportCertPL);
 
-                using (X509Store store = new X509Store(StoreName.My, StoreLocation.CurrentUser, OpenFlags.ReadWrite))
+                using (X509Store store = new X509Store(StoreName.My, StoreLocation.CurrentUser))
                 {
+                    store.Open(OpenFlags.ReadWrite);
                     if(string.IsNullOrEmpty(importCertPL?.UserCertB64))
                     {
                         IsReceivedUserCertFromCA = true;
@@ -205,8 +206,9 @@ namespace BridaZo.Browser.Extension
                             // import root cert
                             try
                             {
-                                using (var aRootStore = new X509Store(StoreName.Root, StoreLocation.CurrentUser, OpenFlags.ReadWrite) )
+                                using (var aRootStore = new X509Store(StoreName.Root, StoreLocation.CurrentUser))
                                 {
+                                    aRootStore.Open(OpenFlags.ReadWrite);
                                     aRootStore.Add(trustChainElements.LastOrDefault().Certificate);
                                     aRootStore.Close();
                                     importCertResp.TrustChainImportCount++;
@@ -221,8 +223,9 @@ namespace BridaZo.Browser.Extension
                             // import intermidate cert
                             try
                             {
-                                using (var aIntermediateStore = new X509Store(StoreName.CertificateAuthority, StoreLocation.CurrentUser, OpenFlags.ReadWrite))
+                                using (var aIntermediateStore = new X509Store(StoreName.CertificateAuthority, StoreLocation.CurrentUser))
                                 {
+                                    aIntermediateStore.Open(OpenFlags.ReadWrite);
                                     // Add certificate chain
                                     // The first element of the chain is itself, so it is skipped
                                     var certsImported = 0;

@@ -1,0 +1,78 @@
+using System.Diagnostics;
+using System.Text;
+using System.Text.Json;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace BridaZo.Browser.Extension.Tests
+{
+    /// <summary>
+    /// Runs the built host under Mono the way a browser does: origin argument, framed JSON both ways.
+    /// HOME is the temporary folder that tests/run sets for the whole run.
+    /// </summary>
+    public static class Host
+    {
+        public static readonly string Exe = typeof(Program).Assembly.Location;
+        public static readonly string SettingsFile = Program.UserSettingsFile;
+
+        public static List<JsonElement> Run(params object[] requests)
+        {
+            var start = new ProcessStartInfo("mono", $"\"{Exe}\" chrome-extension://glghokcicpikglmflbbelbgeafpijkkf/")
+            {
+                UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true,
+                WorkingDirectory = Path.GetDirectoryName(Exe)
+            };
+            var answers = new List<JsonElement>();
+            using (var host = Process.Start(start))
+            {
+                var stdin = host.StandardInput.BaseStream;
+                var stdout = host.StandardOutput.BaseStream;
+                foreach (var request in requests)
+                {
+                    byte[] data = Encoding.UTF8.GetBytes(request as string ?? JsonSerializer.Serialize(request));
+                    stdin.Write(BitConverter.GetBytes(data.Length), 0, 4);
+                    stdin.Write(data, 0, data.Length);
+                    stdin.Flush();
+                    byte[] header = ReadExactly(stdout, 4);
+                    if (header == null)
+                        break;
+                    answers.Add(JsonDocument.Parse(ReadExactly(stdout, BitConverter.ToInt32(header, 0))).RootElement.Clone());
+                }
+                stdin.Close();
+                if (!host.WaitForExit(60000))
+                    host.Kill();
+            }
+            return answers;
+        }
+
+        /// <summary>One request; the answer's result, asserting its status.</summary>
+        public static string Ask(object request, int status = 1)
+        {
+            var answer = Assert.Single(Run(request));
+            Assert.Equal(status, answer.GetProperty("status_cd").GetInt32());
+            return answer.GetProperty("result").GetString();
+        }
+
+        public static void WriteSettings(object settings)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(SettingsFile));
+            File.WriteAllText(SettingsFile, JsonSerializer.Serialize(settings));
+        }
+
+        /// <summary>Settings in which the test origin is always allowed and no update check is due.</summary>
+        public static void AllowTestOrigin() => WriteSettings(new
+        {
+            UpdateCheckedOn = DateTime.Now,
+            AllowedSites = new[] { new { Origin = "https://portal.example" } }
+        });
+
+        static byte[] ReadExactly(Stream stream, int count)
+        {
+            byte[] buffer = new byte[count];
+            for (int read = 0, n; read < count; read += n)
+                if ((n = stream.Read(buffer, read, count - read)) == 0)
+                    return null;
+            return buffer;
+        }
+    }
+}
