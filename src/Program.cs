@@ -185,6 +185,14 @@ public class Program
 		else
 			hashAlgorithm = hashAlgorithm.Replace("-", "");
 
+		// Keys, certificates and cards are used only for sites that the user allows
+		if (OriginGuardedActions.Contains(action) && LoadedUserSettings?.AllowedSites?.Any(site => site.Origin == SubRequestOriginURL) != true)
+		{
+			TxnResp confirmResp = ConfirmReqOrigin(SubRequestOriginURL);
+			if (!confirmResp.IsSuccess)
+				return confirmResp;
+		}
+
 		switch (action)
 		{
 			case "GetOrAllowLicensedSites":
@@ -251,6 +259,44 @@ public class Program
 					txnResp.TxnOutcome = "Action '" + action + "' Not supported on Windows (.NET Host) Platform.";
 				return txnResp;
 		}
+	}
+
+	static readonly string[] OriginGuardedActions = { "SignHashCms", "ITReturnSign", "IceGateSignJson", "GetCertificates", "GetSelCertFromToken", "PdfSignFromToken", "SignAuthToken",
+		"SignHash", "SignXML", "EncryptB64Data", "DecryptB64Data", "GetPCSCReaders", "GenCSR", "ImportCER", "FlushCSPPIN", "GetSCDetailsAndCerts" };
+
+	/// <summary>
+	/// Asks the user whether the requesting site may use keys, certificates or smartcards: Deny, Allow Once or Always Allow
+	/// </summary>
+	public static TxnResp ConfirmReqOrigin(string Origin)
+	{
+		TxnResp responseData = new TxnResp { IsSuccess = false };
+		try
+		{
+			using (frmConfirmReqOrigin frmConfirm = new frmConfirmReqOrigin())
+			{
+				frmConfirm.lblOriginSite.Text = Origin;
+				System.Windows.Forms.DialogResult choice = frmConfirm.ShowDialog();
+				if (choice == System.Windows.Forms.DialogResult.Cancel)
+				{
+					responseData.TxnOutcome = "Request from site " + Origin + " denied by the user.";
+					return responseData;
+				}
+				if (choice == System.Windows.Forms.DialogResult.Yes)
+				{
+					if (LoadedUserSettings.AllowedSites == null)
+						LoadedUserSettings.AllowedSites = new List<AllowedSitesItem>();
+					LoadedUserSettings.AllowedSites.Add(new AllowedSitesItem { Origin = Origin });
+					WriteUserSettings();
+				}
+				responseData.IsSuccess = true;
+			}
+		}
+		catch (Exception e)
+		{
+			Tools.WriteLog($"ConfirmReqOrigin() Exception: {e}");
+			responseData.TxnOutcome = e.Message;
+		}
+		return responseData;
 	}
 
 	public static async Task<TxnResp> GetOrAllowLicensedSites(string Website)

@@ -66,6 +66,13 @@ namespace BridaZo.Browser.Extension.Tests
             AllowedSites = new[] { new { Origin = "https://portal.example" } }
         });
 
+        /// <summary>Once the host shows the window with this title, focuses it and runs these xdotool commands (Xvfb).</summary>
+        public static Task InDialog(string title, string commands) => Task.Run(() =>
+        {
+            using (var xdotool = Process.Start(new ProcessStartInfo("xdotool", $"search --sync --name \"^{title}$\" windowfocus --sync %1 sleep 1 {commands}") { UseShellExecute = false }))
+                xdotool.WaitForExit(60000);
+        });
+
         static byte[] ReadExactly(Stream stream, int count)
         {
             byte[] buffer = new byte[count];
