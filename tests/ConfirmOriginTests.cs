@@ -13,7 +13,7 @@ namespace BridaZo.Browser.Extension.Tests
             Assert.True(dialog.Wait(10000));
 
             // An allowed site opens no dialog: nothing would answer it
-            Assert.DoesNotContain("denied", Host.Ask(new { action = "GetCertificates", origin = "https://portal.example", showExpired = true }, 0));
+            Assert.Contains("Test User", Host.Ask(new { action = "GetCertificates", origin = "https://portal.example" }));
             Assert.DoesNotContain("new.example", File.ReadAllText(Host.SettingsFile));
         }
 
@@ -22,12 +22,12 @@ namespace BridaZo.Browser.Extension.Tests
         {
             Host.WriteSettings(new { UpdateCheckedOn = DateTime.Now });
             Host.InDialog("BridaZo", "key alt+o");
-            Assert.Equal("SDHost Error: No Certificates found.", Assert.Single(Host.Run(ListCertificates)).GetProperty("result").GetString());
+            Assert.Contains("Test User", Host.Ask(ListCertificates));
             Assert.DoesNotContain("new.example", File.ReadAllText(Host.SettingsFile));
 
             Host.InDialog("BridaZo", "key alt+a");
             var answers = Host.Run(ListCertificates, ListCertificates);
-            Assert.All(answers, answer => Assert.Equal("SDHost Error: No Certificates found.", answer.GetProperty("result").GetString()));
+            Assert.All(answers, answer => Assert.Contains("Test User", answer.GetProperty("result").GetString()));
             Assert.Contains("\"Origin\": \"https://new.example\"", File.ReadAllText(Host.SettingsFile));
         }
     }
