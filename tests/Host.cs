@@ -12,7 +12,9 @@ namespace BridaZo.Browser.Extension.Tests
     /// </summary>
     public static class Host
     {
-        public static readonly string Exe = typeof(Program).Assembly.Location;
+        public static readonly string Repo = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(typeof(Host).Assembly.Location), "../../../.."));
+        /// <summary>The program in its own build folder, beside the native stand-ins and the token library link</summary>
+        public static readonly string Exe = Path.Combine(Repo, "src/bin/Debug/net48/BridaZo.Browser.Extension.exe");
         public static readonly string SettingsFile = Program.UserSettingsFile;
 
         public static List<JsonElement> Run(params object[] requests)
