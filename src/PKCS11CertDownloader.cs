@@ -146,20 +146,41 @@ namespace BridaZo.Browser.Extension
 
 
 
-        // dummy functions
-
         private static TxnResp ShowPINDialog()
         {
-                    return new TxnResp { IsSuccess = false};
+            TxnResp pinResp = new TxnResp { IsSuccess = false };
+            using (frmChangePIN frmPIN = new frmChangePIN())
+            {
+                frmPIN.lblNewPIN.Visible = false;
+                frmPIN.txtNewPIN.Visible = false;
+                if (frmPIN.ShowDialog() == System.Windows.Forms.DialogResult.OK)
+                {
+                    pinResp.IsSuccess = true;
+                    pinResp.TxnOutcome = frmPIN.txtOldPIN.Text;
+                }
+                else
+                    pinResp.TxnOutcome = "User cancelled Token / Smartcard PIN entry.";
+            }
+            return pinResp;
         }
 
 
         private static TxnResp ShowPINChangeDialog()
         {
-            return new TxnResp { IsSuccess = false };
+            TxnResp pinResp = new TxnResp { IsSuccess = false };
+            using (frmChangePIN frmPIN = new frmChangePIN())
+            {
+                frmPIN.lblOldPIN.Text = "Current &PIN";
+                if (frmPIN.ShowDialog() == System.Windows.Forms.DialogResult.OK)
+                {
+                    pinResp.IsSuccess = true;
+                    pinResp.TxnOutcome = JsonSerializer.Serialize(new PINChangeInfo { OldPin = frmPIN.txtOldPIN.Text, NewPin = frmPIN.txtNewPIN.Text });
+                }
+                else
+                    pinResp.TxnOutcome = "User cancelled Token / Smartcard PIN change.";
+            }
+            return pinResp;
         }
-
-        //End dummy functions
 
         public static Net.Pkcs11Interop.HighLevelAPI.ISlot GetUsableSlot(IPkcs11Library pkcs11Library)
         {

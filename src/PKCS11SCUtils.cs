@@ -76,7 +76,7 @@ namespace BridaZo.Browser.Extension
                                 List<IObjectAttribute>? valueAttributes = session.GetAttributeValue(certificateObjectHandle, certificateAttributes);
                                 byte[]? derEncodedCert = valueAttributes[0].GetValueAsByteArray();
                                 
-                                X509Certificate2 x509Certificate2 = X509CertificateLoader.LoadCertificate(derEncodedCert);
+                                X509Certificate2 x509Certificate2 = new X509Certificate2(derEncodedCert);
                                 var usage = x509Certificate2.Extensions.OfType<X509KeyUsageExtension>().ToList();
                                 if (usage.Count > 0)
                                 {
@@ -148,7 +148,7 @@ namespace BridaZo.Browser.Extension
                                 List<IObjectAttribute>? valueAttributes = session.GetAttributeValue(certificateObjectHandle, certificateAttributes);
                                 byte[]? derEncodedCert = valueAttributes[0].GetValueAsByteArray();
                                 
-                                X509Certificate2 x509Certificate2 = X509CertificateLoader.LoadCertificate(derEncodedCert);
+                                X509Certificate2 x509Certificate2 = new X509Certificate2(derEncodedCert);
                                 var usage = x509Certificate2.Extensions.OfType<X509KeyUsageExtension>().ToList();
                                 var CertUsage = X509KeyUsageFlags.None;
                                 if (usage.Count > 0)

@@ -26,6 +26,7 @@ namespace BridaZo.Browser.Extension.Tests
             };
             var answers = new List<JsonElement>();
             using (var host = Process.Start(start))
+            using (new Timer(_ => host.Kill(), null, 90000, Timeout.Infinite)) // a dialog that nothing answers
             {
                 var stdin = host.StandardInput.BaseStream;
                 var stdout = host.StandardOutput.BaseStream;
@@ -51,8 +52,9 @@ namespace BridaZo.Browser.Extension.Tests
         public static string Ask(object request, int status = 1)
         {
             var answer = Assert.Single(Run(request));
-            Assert.Equal(status, answer.GetProperty("status_cd").GetInt32());
-            return answer.GetProperty("result").GetString();
+            string result = answer.GetProperty("result").GetString();
+            Assert.True(status == answer.GetProperty("status_cd").GetInt32(), result);
+            return result;
         }
 
         public static void WriteSettings(object settings)
@@ -71,7 +73,7 @@ namespace BridaZo.Browser.Extension.Tests
         /// <summary>Once the host shows the window with this title, focuses it and runs these xdotool commands (Xvfb).</summary>
         public static Task InDialog(string title, string commands) => Task.Run(() =>
         {
-            using (var xdotool = Process.Start(new ProcessStartInfo("xdotool", $"search --sync --name \"^{title}$\" windowfocus --sync %1 sleep 1 {commands}") { UseShellExecute = false }))
+            using (var xdotool = Process.Start(new ProcessStartInfo("xdotool", $"search --sync --onlyvisible --name \"^{title}$\" windowfocus --sync %1 sleep 1 {commands}") { UseShellExecute = false }))
                 xdotool.WaitForExit(60000);
         });
 
