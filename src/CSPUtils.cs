@@ -36,7 +36,12 @@ namespace BridaZo.Browser.Extension
                     return resp;
                 }
 
-                CspKeyContainerInfo keyInfo = ((ICspAsymmetricAlgorithm)selCertResp.SelCertficate.PrivateKey).CspKeyContainerInfo;
+                if (!(selCertResp.SelCertficate.PrivateKey is ICspAsymmetricAlgorithm cspKey))
+                {
+                    resp.TxnOutcome = "Selected Certificate don't have private key or is not accessible.";
+                    return resp;
+                }
+                CspKeyContainerInfo keyInfo = cspKey.CspKeyContainerInfo;
                 if (!CryptAcquireContext(out IntPtr hProv, keyInfo.KeyContainerName, keyInfo.ProviderName, (uint)keyInfo.ProviderType, CRYPT_SILENT))
                 {
                     resp.TxnOutcome = "CryptAcquireContext Error: " + Marshal.GetLastWin32Error();
@@ -55,7 +60,7 @@ namespace BridaZo.Browser.Extension
                     CryptReleaseContext(hProv, 0);
                 }
                 resp.IsSuccess = true;
-                resp.TxnOutcome = "PIN cache flushed for " + keyInfo.ProviderName + ".";
+                resp.TxnOutcome = "Cached PIN of the certificate's key flushed.";
             }
             catch (Exception ex)
             {

@@ -17,6 +17,7 @@ namespace BridaZo.Browser.Extension.Tests
         public static readonly string Exe = Path.Combine(Repo, "src/bin/Debug/net48/BridaZo.Browser.Extension.exe");
         public static readonly string SettingsFile = Program.UserSettingsFile;
 
+        /// <summary>Requests in one host run; a Func&lt;JsonElement, object&gt; makes its request from the answer before it.</summary>
         public static List<JsonElement> Run(params object[] requests)
         {
             var start = new ProcessStartInfo("mono", $"\"{Exe}\" chrome-extension://glghokcicpikglmflbbelbgeafpijkkf/")
@@ -30,8 +31,9 @@ namespace BridaZo.Browser.Extension.Tests
             {
                 var stdin = host.StandardInput.BaseStream;
                 var stdout = host.StandardOutput.BaseStream;
-                foreach (var request in requests)
+                foreach (var item in requests)
                 {
+                    object request = item is Func<JsonElement, object> next ? next(answers.Last()) : item;
                     byte[] data = Encoding.UTF8.GetBytes(request as string ?? JsonSerializer.Serialize(request));
                     stdin.Write(BitConverter.GetBytes(data.Length), 0, 4);
                     stdin.Write(data, 0, data.Length);
@@ -76,6 +78,9 @@ namespace BridaZo.Browser.Extension.Tests
             using (var xdotool = Process.Start(new ProcessStartInfo("xdotool", $"search --sync --onlyvisible --name \"^{title}$\" windowfocus --sync %1 sleep 1 {commands}") { UseShellExecute = false }))
                 xdotool.WaitForExit(60000);
         });
+
+        public static string SubjectAltNames(Org.BouncyCastle.Pkcs.Pkcs10CertificationRequest csr) => Org.BouncyCastle.Asn1.X509.GeneralNames.GetInstance(
+            csr.GetRequestedExtensions().GetExtensionParsedValue(Org.BouncyCastle.Asn1.X509.X509Extensions.SubjectAlternativeName)).ToString();
 
         static byte[] ReadExactly(Stream stream, int count)
         {

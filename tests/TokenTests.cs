@@ -45,6 +45,7 @@ namespace BridaZo.Browser.Extension.Tests
             var csr = new Org.BouncyCastle.Pkcs.Pkcs10CertificationRequest(Convert.FromBase64String(csrInfo.GetProperty("CSR").GetString()));
             Assert.True(csr.Verify());
             Assert.Equal("CN=Token User,O=Test Org,C=IN", csr.GetCertificationRequestInfo().Subject.ToString());
+            Assert.Equal("GeneralNames:\n    1: a@b.example\n    2: b.example\n", Host.SubjectAltNames(csr).Replace("\r", ""));
 
             // The CA issues the certificate (its SAN is the one that the CSR asked for)
             string csrFile = Path.Combine(CertFolder, "token.csr"), certFile = Path.Combine(CertFolder, "token.pem");

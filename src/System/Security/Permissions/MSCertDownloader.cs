@@ -56,7 +56,8 @@ namespace BridaZo.Browser.Extension
 
                 byte[] certReqData;
                 CspParameters cspparam = new CspParameters(Convert.ToInt32(Tools.HKLM_GetString(@"SOFTWARE\WOW6432Node\Microsoft\Cryptography\Defaults\Provider\\" + ProviderName, "Type")), ProviderName, Uid);
-                cspparam.Flags |= CspProviderFlags.UseNonExportableKey;
+                if (System.Runtime.InteropServices.RuntimeInformation.IsOSPlatform(System.Runtime.InteropServices.OSPlatform.Windows)) // Mono persists a CSP key by exporting it
+                    cspparam.Flags |= CspProviderFlags.UseNonExportableKey;
                 RSAGenKeyPair = new RSACryptoServiceProvider(keyBits, cspparam);
                 certReqData = GeneratePkcs10(RSAGenKeyPair,subjectDistinguishedName, HashAlgorithm,UsrExtensions);
                 csrInfo.CSR = Convert.ToBase64String(certReqData);

@@ -1,0 +1,65 @@
+using System.Diagnostics;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
+using System.Text.Json;
+
+namespace BridaZo.Browser.Extension.Tests
+{
+    /// <summary>
+    /// Jobs on a Windows CSP key, with the providers that tests/run writes into Mono's registry (stubs/csp-providers.sh)
+    /// </summary>
+    public class CspTests
+    {
+        const string Provider = "Microsoft Enhanced RSA and AES Cryptographic Provider";
+        static readonly string CertFolder = Path.Combine(Environment.GetEnvironmentVariable("HOME"), "certs");
+        static readonly string CaB64 = Convert.ToBase64String(new X509Certificate2(Path.Combine(CertFolder, "ca.pem")).RawData);
+
+        static object Import(string certIssuer, object payload) => new { action = "ImportCER", origin = "https://portal.example", PKCS11Lib = Provider, certIssuer,
+            b64Data = Convert.ToBase64String(Encoding.UTF8.GetBytes(JsonSerializer.Serialize(payload))) };
+
+        /// <summary>The test CA issues a certificate for the CSR of a GenCSR answer</summary>
+        static X509Certificate2 Issue(JsonElement genCsrAnswer)
+        {
+            string csr = JsonDocument.Parse(genCsrAnswer.GetProperty("result").GetString()).RootElement.GetProperty("CSR").GetString();
+            File.WriteAllText(Path.Combine(CertFolder, "csp.csr"), "-----BEGIN CERTIFICATE REQUEST-----\n" + csr + "\n-----END CERTIFICATE REQUEST-----\n");
+            Process.Start(new ProcessStartInfo("openssl", "x509 -req -in csp.csr -CA ca.pem -CAkey ca.key -CAcreateserial -out csp.pem -extfile ca.cnf -extensions user_ext")
+                { WorkingDirectory = CertFolder, UseShellExecute = false }).WaitForExit();
+            return new X509Certificate2(Path.Combine(CertFolder, "csp.pem"));
+        }
+
+        [Fact]
+        public void CspKeyIsCertifiedAndItsCertificateImportedIntoTheUserStore()
+        {
+            Host.AllowTestOrigin();
+            X509Certificate2 cert = null;
+            var answers = Host.Run(
+                new { action = "GenCSR", origin = "https://portal.example", PKCS11Lib = Provider, certSubject = "CN=CSP User, O=Test Org", keyBits = 2048, hashAlgorithm = "SHA256",
+                    extensions = "{\"SubjectAlternativeName\":\"RFC822NAME=csp@test.example\"}" },
+                (Func<JsonElement, object>)(csrAnswer => Import("CN=Other CA", new { UserCertB64 = Convert.ToBase64String((cert = Issue(csrAnswer)).RawData) })),
+                (Func<JsonElement, object>)(_ => Import("CN=Test CA", new { UserCertB64 = Convert.ToBase64String(cert.RawData), TrustChainB64 = new[] { CaB64 } })),
+                Import("CN=Test CA", new { TrustChainB64 = new[] { CaB64 } }));
+
+            var csr = new Org.BouncyCastle.Pkcs.Pkcs10CertificationRequest(Convert.FromBase64String(JsonDocument.Parse(answers[0].GetProperty("result").GetString()).RootElement.GetProperty("CSR").GetString()));
+            Assert.True(csr.Verify());
+            Assert.Equal("CN=CSP User,O=Test Org", csr.GetCertificationRequestInfo().Subject.ToString());
+            Assert.Equal(2048, ((Org.BouncyCastle.Crypto.Parameters.RsaKeyParameters)csr.GetPublicKey()).Modulus.BitLength);
+            Assert.Equal("GeneralNames:\n    1: csp@test.example\n", Host.SubjectAltNames(csr).Replace("\r", ""));
+
+            Assert.StartsWith("SDHost Error: Certificate Import failed. Certificate Issuer is different", answers[1].GetProperty("result").GetString());
+            Assert.Contains("\"IsSuccessUserCertImport\":true", answers[2].GetProperty("result").GetString());
+            Assert.Contains("\"UserCertImportOutcome\":\"User Certificate not present in Import Certificate Payload.\",\"TrustChainImportCount\":1", answers[3].GetProperty("result").GetString());
+            var store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
+            store.Open(OpenFlags.ReadOnly);
+            Assert.Single(store.Certificates.Find(X509FindType.FindByThumbprint, cert.Thumbprint, false));
+        }
+
+        [Fact]
+        public void FlushCSPPINClearsTheCachedPinOfTheCertificatesKey()
+        {
+            Host.AllowTestOrigin();
+            string userThumbprint = new X509Certificate2(Path.Combine(CertFolder, "user.pem")).Thumbprint;
+            Assert.Equal("Cached PIN of the certificate's key flushed.", Host.Ask(new { action = "FlushCSPPIN", origin = "https://portal.example", certThumbPrint = userThumbprint }));
+            Assert.Equal("SDHost Error: Certificate not found by given thumbprint.", Host.Ask(new { action = "FlushCSPPIN", origin = "https://portal.example", certThumbPrint = "00FF" }, 0));
+        }
+    }
+}
