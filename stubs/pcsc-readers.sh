@@ -4,7 +4,7 @@
 # Debian's vicc looks for its library and for pycryptodome under other names than they are installed
 # with, so both are put on its PYTHONPATH.
 set -e
-pgrep -x pcscd >/dev/null || pcscd
+pgrep -x pcscd >/dev/null || pcscd >/dev/null 2>&1
 for i in $(seq 20); do [ -S /run/pcscd/pcscd.comm ] && break; sleep 0.5; done
 shim=$(mktemp -d)
 ln -s /usr/lib/python3/dist-packages/Cryptodome "$shim/Crypto"
