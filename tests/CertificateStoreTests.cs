@@ -22,9 +22,7 @@ namespace BridaZo.Browser.Extension.Tests
 
         static string Ask(string action, object fields, int status = 1)
         {
-            var request = JsonSerializer.SerializeToElement(fields).EnumerateObject().ToDictionary(p => p.Name, p => (object)p.Value);
-            request["action"] = action;
-            request["origin"] = "https://portal.example";
+            var request = Host.Request(action, fields);
             if (!request.ContainsKey("certThumbPrint"))
                 request["certThumbPrint"] = UserCert.Thumbprint;
             return Host.Ask(request, status);

@@ -59,6 +59,15 @@ namespace BridaZo.Browser.Extension.Tests
             return result;
         }
 
+        /// <summary>A request from the allowed test origin: the action with the fields of an anonymous object</summary>
+        public static Dictionary<string, object> Request(string action, object fields = null)
+        {
+            var request = fields == null ? new Dictionary<string, object>() : JsonSerializer.SerializeToElement(fields).EnumerateObject().ToDictionary(p => p.Name, p => (object)p.Value);
+            request["action"] = action;
+            request["origin"] = "https://portal.example";
+            return request;
+        }
+
         public static void WriteSettings(object settings)
         {
             Directory.CreateDirectory(Path.GetDirectoryName(SettingsFile));

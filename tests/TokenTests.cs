@@ -19,9 +19,7 @@ namespace BridaZo.Browser.Extension.Tests
 
         static object Request(string action, object fields = null)
         {
-            var request = fields == null ? new Dictionary<string, object>() : JsonSerializer.SerializeToElement(fields).EnumerateObject().ToDictionary(p => p.Name, p => (object)p.Value);
-            request["action"] = action;
-            request["origin"] = "https://portal.example";
+            var request = Host.Request(action, fields);
             request["PKCS11Lib"] = "/libsofthsm2.so";
             return request;
         }
