@@ -139,9 +139,12 @@ namespace BridaZo.Browser.Extension
                 };
                 updtProcess.Start();
 
-                using (var pipeServer = new NamedPipeServerStream("BridaZo.Ext.Win.NET.Update"))
+                using (var pipeServer = new NamedPipeServerStream("BridaZo.Ext.Win.NET.Update", PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous))
                 {
-                    pipeServer.WaitForConnection();
+                    // The updater answers on the pipe; once it has exited, no answer comes
+                    var connecting = pipeServer.WaitForConnectionAsync();
+                    if (await Task.WhenAny(connecting, Task.Run(() => updtProcess.WaitForExit())) != connecting && !connecting.Wait(5000))
+                        throw new Exception("The updater exited without answering.");
                     using (var reader = new StreamReader(pipeServer))
                     {
                         var respString = reader.ReadToEnd();

@@ -62,10 +62,20 @@ public class Program
 		{
 			if (!_inputString.IsSuccess || _inputString.TxnOutcome == null)
 				break;
-			SDExtReq? InData = JsonSerializer.Deserialize<SDExtReq>(_inputString.TxnOutcome);
+			SDExtReq? InData = null;
+			try
+			{
+				InData = JsonSerializer.Deserialize<SDExtReq>(_inputString.TxnOutcome);
+			}
+			catch (JsonException e)
+			{
+				_inputString = new TxnResp { IsSuccess = false, TxnOutcome = e.Message };
+			}
 			if (InData != null)
 				_inputString = await ProcessMessage(InData);
 			ReturnResult(_inputString);
+			if (InData?.action == "exit")
+				break;
 		}
 	}
 
@@ -78,24 +88,23 @@ public class Program
 			Stream inputStream = Console.OpenStandardInput();
 			int InDataLen = 0;
 
+			// The length and the message may come in several pieces; only this message's bytes are read
 			byte[] InDataArr = new byte[4];
-			inputStream.Read(InDataArr, 0, 4);
+			for (int read = 0, n; read < 4; read += n)
+				if ((n = inputStream.Read(InDataArr, read, 4 - read)) == 0)
+					return null;
 			InDataLen = BitConverter.ToInt32(InDataArr, 0);
 			if (InDataLen == 0)
 				return null;
 
-			char[] buffer = new char[InDataLen];
-			using (var reader = new StreamReader(inputStream))
-			{
-				Tools.WriteLog("IN ReadBuffer() reader " + reader.ToString());
-				if (reader.Peek() >= 0)
-				{
-					int charsRead = reader.Read(buffer, 0, buffer.Length);
-					txnResponse.TxnOutcome = new string(buffer, 0, charsRead);
-					Tools.WriteLog("In BufferData: " + txnResponse.TxnOutcome);
-				}
-				inputStream.Close();
-			}
+			byte[] buffer = new byte[InDataLen];
+			int bytesRead = 0;
+			for (int n; bytesRead < InDataLen; bytesRead += n)
+				if ((n = inputStream.Read(buffer, bytesRead, InDataLen - bytesRead)) == 0)
+					break;
+			txnResponse.TxnOutcome = Encoding.UTF8.GetString(buffer, 0, bytesRead);
+			Tools.WriteLog("In BufferData: " + txnResponse.TxnOutcome);
+			inputStream.Close();
 		}
 		catch (Exception e)
 		{
@@ -250,6 +259,7 @@ public class Program
 			case "GetSCDetailsAndCerts":
 				return PKCS11SCUtils.GetSCDetailsAndCerts(PKCS11Lib);
 			case "exit":
+				txnResp.IsSuccess = true;
 				txnResp.TxnOutcome = "exit";
 				return txnResp;
 			default:
@@ -486,7 +496,7 @@ public class Program
 		TxnResp responseData = new TxnResp { IsSuccess = false };
 		try
 		{
-			X509Store CurrentUserStore = new X509Store(StoreLocation.CurrentUser);
+			using X509Store CurrentUserStore = new X509Store(StoreLocation.CurrentUser);
 			CurrentUserStore.Open(OpenFlags.ReadOnly);
 			X509Certificate2Collection certCollection = CurrentUserStore.Certificates.Find(X509FindType.FindByKeyUsage, X509KeyUsage, !ShowExpired);
 			if (certCollection.Count == 0)
@@ -501,7 +511,7 @@ public class Program
 			{
 				if (cert != null && cert.HasPrivateKey)
 				{
-					X509Chain certChain = new X509Chain
+					using X509Chain certChain = new X509Chain
 					{
 						ChainPolicy = new X509ChainPolicy
 						{
@@ -524,7 +534,8 @@ public class Program
 								CertThumbprint = cert.Thumbprint,
 								CertExp = cert.NotAfter.ToString("dd-MMM-yyyy")
 							};
-							var certDN = cert.SubjectName.Name.Split(',').Select(x => new KeyValuePair<string, string>(x.Split('=')[0].Trim(), x.Split('=')[1].Trim()));
+							var certDN = cert.SubjectName.Decode(X500DistinguishedNameFlags.UseNewLines | X500DistinguishedNameFlags.DoNotUseQuotes).Split('\n')
+								.Select(x => new KeyValuePair<string, string>(x.Split('=')[0].Trim(), x.Substring(x.IndexOf('=') + 1).Trim()));
 							certAttribs.CertEMail = cert.GetNameInfo(X509NameType.EmailName, false);
 							certAttribs.CertName = certDN.FirstOrDefault(p => p.Key == "CN").Value;
 							certAttribs.CertOrg = certDN.FirstOrDefault(p => p.Key == "O").Value;
@@ -629,9 +640,9 @@ public class Program
 	public static TxnResp SignHash(string Hash, string hashAlgorithmName, string CertThumbPrint, X509RevocationMode X509RevokeMode)
 	{
 		TxnResp responseData = new TxnResp { IsSuccess = false };
-		byte[] HashedData = Convert.FromBase64String(Hash);
 		try
 		{
+			byte[] HashedData = Convert.FromBase64String(Hash);
 			SelCertResp selCertResp = ShowOrSelectCert.SelCertByThumbPrintOrShowUI(CertThumbPrint, X509RevokeMode, false, X509KeyUsageFlags.DigitalSignature);
 			if (selCertResp.IsSuccess)
 			{
@@ -773,7 +784,7 @@ public class Program
 			byte[] bytesToEncrypt = Convert.FromBase64String(B64Data);
 			if (selCertResp.IsSuccess)
 			{
-				RSA? rsa = selCertResp.SelCertficate.GetRSAPrivateKey();
+				RSA? rsa = selCertResp.SelCertficate.GetRSAPublicKey();
 				if (rsa != null)
 				{
 					byte[] bytesEncrypted = rsa.Encrypt(bytesToEncrypt, UseOAEPPadding ? RSAEncryptionPadding.OaepSHA256 : RSAEncryptionPadding.Pkcs1);
@@ -781,7 +792,7 @@ public class Program
 					responseData.IsSuccess = true;
 				}
 				else
-					responseData.TxnOutcome = "Selected Certificate don't have private key or is not accessible.";
+					responseData.TxnOutcome = "Selected Certificate don't have RSA public key.";
 			}
 			else
 			{

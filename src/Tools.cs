@@ -24,7 +24,7 @@ namespace BridaZo.Browser.Extension
         {
             try
             {
-                RegistryKey? rk = Registry.LocalMachine.OpenSubKey(path);
+                using RegistryKey? rk = Registry.LocalMachine.OpenSubKey(path);
                 if (rk is null) return "";
                 return Convert.ToString(rk.GetValue(key))!;
             }
@@ -126,16 +126,16 @@ namespace BridaZo.Browser.Extension
                 WriteLog("Starting method BootStrapSDExtension...");
 
                 //updating Chrome Registry Keys
-                RegistryKey? cm = Registry.CurrentUser.CreateSubKey(@"SOFTWARE\Google\Chrome\NativeMessagingHosts\bridazo.chrome.host");
+                using RegistryKey? cm = Registry.CurrentUser.CreateSubKey(@"SOFTWARE\Google\Chrome\NativeMessagingHosts\bridazo.chrome.host");
                 cm.SetValue(null, CurrDir + @"\chrome_manifest.json");
 
-                RegistryKey? ex = Registry.CurrentUser.CreateSubKey(@"SOFTWARE\Google\Chrome\Extensions\glghokcicpikglmflbbelbgeafpijkkf");
+                using RegistryKey? ex = Registry.CurrentUser.CreateSubKey(@"SOFTWARE\Google\Chrome\Extensions\glghokcicpikglmflbbelbgeafpijkkf");
                 ex.SetValue("update_url", "https://clients2.google.com/service/update2/crx");
 
                 //updating Firefox and Edge Registry Keys 
-                RegistryKey? ff = Registry.CurrentUser.CreateSubKey(@"SOFTWARE\Mozilla\NativeMessagingHosts\sd_firefox_extension");
+                using RegistryKey? ff = Registry.CurrentUser.CreateSubKey(@"SOFTWARE\Mozilla\NativeMessagingHosts\sd_firefox_extension");
                 ff.SetValue(null, CurrDir + @"\firefox_manifest.json");
-                RegistryKey? ed = Registry.CurrentUser.CreateSubKey(@"SOFTWARE\Microsoft\Edge\NativeMessagingHosts\bridazo.edge.host");
+                using RegistryKey? ed = Registry.CurrentUser.CreateSubKey(@"SOFTWARE\Microsoft\Edge\NativeMessagingHosts\bridazo.edge.host");
                 ed.SetValue(null, CurrDir + @"\edge_manifest.json");
 
                 WriteLog("Registery Entries Successful.");
@@ -208,7 +208,7 @@ namespace BridaZo.Browser.Extension
 
         private static void ExtractFileFromEmbededResources(string FileToExtract, string FileToCreate)
         {
-            System.IO.Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(FileToExtract);
+            using System.IO.Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(FileToExtract);
             if (stream != null)
             {
                 using (System.IO.FileStream fs = new System.IO.FileStream(FileToCreate, System.IO.FileMode.Create))

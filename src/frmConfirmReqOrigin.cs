@@ -84,10 +84,10 @@ namespace BridaZo.Browser.Extension
             }
             catch (Exception ex)
             {
-                // The exception is logged and swallowed, so a failed delete or save leaves the
-                // dialog open.
+                // The exception is logged and shown to the user, and the dialog stays open.
                 Tools.WriteLog("Exception Msg: " + ex.Message);
                 Tools.WriteLog("Exception Stack: " + Tools.GetStackTrace(ex));
+                MessageBox.Show("Allowed Sites List could not be saved: " + ex.Message, "BridaZo - Confirm Delete");
             }
         }
     }

@@ -17,16 +17,18 @@ namespace BridaZo.Browser.Extension.Tests
         public static readonly string Exe = Path.Combine(Repo, "src/bin/Debug/net48/BridaZo.Browser.Extension.exe");
         public static readonly string SettingsFile = Program.UserSettingsFile;
 
+        /// <summary>The host started as the browser starts it, its standard input and output redirected</summary>
+        public static Process Start() => Process.Start(new ProcessStartInfo("mono", $"\"{Exe}\" chrome-extension://glghokcicpikglmflbbelbgeafpijkkf/")
+        {
+            UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true,
+            WorkingDirectory = Path.GetDirectoryName(Exe)
+        });
+
         /// <summary>Requests in one host run; a Func&lt;JsonElement, object&gt; makes its request from the answer before it.</summary>
         public static List<JsonElement> Run(params object[] requests)
         {
-            var start = new ProcessStartInfo("mono", $"\"{Exe}\" chrome-extension://glghokcicpikglmflbbelbgeafpijkkf/")
-            {
-                UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true,
-                WorkingDirectory = Path.GetDirectoryName(Exe)
-            };
             var answers = new List<JsonElement>();
-            using (var host = Process.Start(start))
+            using (var host = Start())
             using (new Timer(_ => host.Kill(), null, 90000, Timeout.Infinite)) // a dialog that nothing answers
             {
                 var stdin = host.StandardInput.BaseStream;
@@ -38,10 +40,10 @@ namespace BridaZo.Browser.Extension.Tests
                     stdin.Write(BitConverter.GetBytes(data.Length), 0, 4);
                     stdin.Write(data, 0, data.Length);
                     stdin.Flush();
-                    byte[] header = ReadExactly(stdout, 4);
-                    if (header == null)
+                    JsonElement? answer = ReadAnswer(stdout);
+                    if (answer == null)
                         break;
-                    answers.Add(JsonDocument.Parse(ReadExactly(stdout, BitConverter.ToInt32(header, 0))).RootElement.Clone());
+                    answers.Add(answer.Value);
                 }
                 stdin.Close();
                 if (!host.WaitForExit(60000))
@@ -90,6 +92,13 @@ namespace BridaZo.Browser.Extension.Tests
 
         public static string SubjectAltNames(Org.BouncyCastle.Pkcs.Pkcs10CertificationRequest csr) => Org.BouncyCastle.Asn1.X509.GeneralNames.GetInstance(
             csr.GetRequestedExtensions().GetExtensionParsedValue(Org.BouncyCastle.Asn1.X509.X509Extensions.SubjectAlternativeName)).ToString();
+
+        /// <summary>The next framed answer, null once the host has ended</summary>
+        public static JsonElement? ReadAnswer(Stream stdout)
+        {
+            byte[] header = ReadExactly(stdout, 4);
+            return header == null ? null : JsonDocument.Parse(ReadExactly(stdout, BitConverter.ToInt32(header, 0))).RootElement.Clone();
+        }
 
         static byte[] ReadExactly(Stream stream, int count)
         {

@@ -1,3 +1,4 @@
+using System.Text;
 using System.Text.Json;
 
 namespace BridaZo.Browser.Extension.Tests
@@ -21,7 +22,39 @@ namespace BridaZo.Browser.Extension.Tests
             Assert.Equal(typeof(Program).Assembly.GetName().Version.ToString(), details.GetProperty("SDHostVersion").GetString());
             Assert.Equal("SDHost Error: Action 'NoSuchAction' Not supported on Windows (.NET Host) Platform.", answers[1].GetProperty("result").GetString());
             Assert.Equal("SDHost Error: echo me", answers[2].GetProperty("result").GetString());
-            Assert.Equal("SDHost Error: exit", answers[3].GetProperty("result").GetString());
+            Assert.Equal("exit", answers[3].GetProperty("result").GetString());
+            Assert.Equal(1, answers[3].GetProperty("status_cd").GetInt32());
+        }
+
+        [Fact]
+        public void AMessageInSeveralPiecesOrFollowedAtOnceByTheNextIsReadWhole()
+        {
+            Host.AllowTestOrigin();
+            string text = string.Concat(Enumerable.Repeat("é € ", 2000));
+            byte[] frames = Frame(new { action = "NoSuchAction", text, nonce = "1" }).Concat(Frame(new { action = "GetHostDetails", nonce = "2" })).ToArray();
+            using (var host = Host.Start())
+            {
+                var stdin = host.StandardInput.BaseStream;
+                stdin.Write(frames, 0, 100);
+                stdin.Flush();
+                Thread.Sleep(500);
+                stdin.Write(frames, 100, frames.Length - 100);
+                stdin.Flush();
+                var first = Host.ReadAnswer(host.StandardOutput.BaseStream);
+                var second = Host.ReadAnswer(host.StandardOutput.BaseStream);
+                stdin.Close();
+                host.WaitForExit(60000);
+
+                Assert.Equal("SDHost Error: " + text, first?.GetProperty("result").GetString());
+                Assert.Equal("2", second?.GetProperty("nonce").GetString());
+            }
+        }
+
+        /// <summary>A request framed as the browser frames it, its text in UTF-8 unescaped</summary>
+        static byte[] Frame(object request)
+        {
+            byte[] data = Encoding.UTF8.GetBytes(JsonSerializer.Serialize(request, Tools.RelaxedJsonEscaping));
+            return BitConverter.GetBytes(data.Length).Concat(data).ToArray();
         }
     }
 }
