@@ -84,7 +84,7 @@ namespace BridaZo.Browser.Extension
                         pkcs11Session.Login(CKU.CKU_USER, tokenUserPIN.TxnOutcome);
 
                         // Take the CN value of subjectDistinguishedName as cka_label value
-                        String cka_label_value = subjectDistinguishedName.Split(',').Select(x => new KeyValuePair<String, String>(x.Split('=')[0].Trim(), x.Split('=')[1].Trim())).First(p => p.Key == "CN").Value;
+                        String cka_label_value = new X509Name(subjectDistinguishedName).GetValueList(X509Name.CN).First();
 
                         IObjectHandle publicKeyHandle = null;
                         IObjectHandle privateKeyHandle = null;
@@ -398,14 +398,15 @@ namespace BridaZo.Browser.Extension
                             pkcs11Session.Logout();
                         }
                         catch { }
-                        // Login with the global PIN; ask the user for the PIN only if it is incorrect
+                        // Login with the global PIN; ask the user for the PIN only if it is incorrect or of a wrong length,
+                        // and report any other error
                         try
                         {
                             pkcs11Session.Login(CKU.CKU_USER, TokenUserPINGlobal);
                         } 
                         catch (Net.Pkcs11Interop.Common.Pkcs11Exception pkEx)
                         {
-                            if (pkEx.RV == CKR.CKR_PIN_INCORRECT) 
+                            if (pkEx.RV == CKR.CKR_PIN_INCORRECT || pkEx.RV == CKR.CKR_PIN_LEN_RANGE)
                             {
                                 TxnResp tokenUserPIN = ShowPINDialog();
 
@@ -415,6 +416,8 @@ namespace BridaZo.Browser.Extension
                                 }
                                 pkcs11Session.Login(CKU.CKU_USER, tokenUserPIN.TxnOutcome);
                             }
+                            else
+                                throw;
                         }
 
                         if (cert != null) 
@@ -493,7 +496,7 @@ namespace BridaZo.Browser.Extension
                                         List<IObjectAttribute> TrustChainCertAttributes = new List<IObjectAttribute>()
                                         {
                                             pkcs11Session.Factories.ObjectAttributeFactory.Create(CKA.CKA_ID, System.Guid.NewGuid().ToString()),
-                                            pkcs11Session.Factories.ObjectAttributeFactory.Create(CKA.CKA_LABEL, TrustChainCert.Subject.Split(',').Select(x => new KeyValuePair<String, String>(x.Split('=')[0].Trim(), x.Split('=')[1].Trim())).First(p => p.Key == "CN").Value),
+                                            pkcs11Session.Factories.ObjectAttributeFactory.Create(CKA.CKA_LABEL, TrustChainCert.GetNameInfo(X509NameType.SimpleName, false)),
                                             pkcs11Session.Factories.ObjectAttributeFactory.Create(CKA.CKA_CLASS, CKO.CKO_CERTIFICATE),
                                             pkcs11Session.Factories.ObjectAttributeFactory.Create(CKA.CKA_CERTIFICATE_TYPE, CKC.CKC_X_509),
                                             pkcs11Session.Factories.ObjectAttributeFactory.Create(CKA.CKA_SUBJECT, TrustChainCert.SubjectName.RawData),

@@ -41,7 +41,7 @@ namespace BridaZo.Browser.Extension
                 return VMResp;
             }
             // Instead of direct read from SC, Read SCSN from the 'Cert Selection Window'
-            frmCertificatesFromSC frm = new frmCertificatesFromSC();
+            using frmCertificatesFromSC frm = new frmCertificatesFromSC();
             frm.AddCertificatesToListView(tScs.RespObj);
             if (frm.ShowDialog(ShowOrSelectCert.GetBrowserNativeWindow()) == DialogResult.Cancel)
             {
@@ -174,18 +174,8 @@ namespace BridaZo.Browser.Extension
                     //// Create a session, to be able to Perform Specific Pkcs11 Operations
                     using (ISession session = MySlot.OpenSession(SessionType.ReadWrite))
                     {
-                        //// SO login, falling back to the default SO PIN if the supplied one is incorrect.
-                        try
-                        {
-                            session.Login(CKU.CKU_SO, SoPIN);
-                        }
-                        catch (Pkcs11Exception pkcs11Ex)
-                        {
-                            if (pkcs11Ex.RV == CKR.CKR_PIN_INCORRECT)
-                            {
-                                session.Login(CKU.CKU_SO, "entersafe");
-                            }
-                        }
+                        //// SO login with the supplied SO PIN; a failure is reported below.
+                        session.Login(CKU.CKU_SO, SoPIN);
 
                         // Initialize SC/Token with new Token User PIN
                         VMResp = ShowPINInitDialog();
@@ -226,7 +216,7 @@ namespace BridaZo.Browser.Extension
             TxnResp pinInitResp = new TxnResp { IsSuccess = true };
 
             // Show Dialog for all 
-            frmChangePIN frmCPIN = new frmChangePIN();
+            using frmChangePIN frmCPIN = new frmChangePIN();
             // As this is is for blank CC and the User has not know about the PIN,
             // OldPIN Text Box is not Useful here...
             frmCPIN.lblOldPIN.Visible = false;

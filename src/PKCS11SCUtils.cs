@@ -157,7 +157,7 @@ namespace BridaZo.Browser.Extension
                                 }
                                 if(!CertUsage.HasFlag(X509KeyUsageFlags.KeyCertSign) && !CertUsage.HasFlag(X509KeyUsageFlags.CrlSign))
                                 {
-                                    X509Chain ckChain = new X509Chain
+                                    using X509Chain ckChain = new X509Chain
                                     {
                                         ChainPolicy =
                                         {
@@ -186,8 +186,9 @@ namespace BridaZo.Browser.Extension
                                             CertExp = x509Certificate2.NotAfter.ToString("dd-MMM-yyyy"),
                                             CertEMail = x509Certificate2.GetNameInfo(X509NameType.EmailName, false)
                                         };
-                                        var subData = x509Certificate2.SubjectName.Name.Split(',').Select(x => new KeyValuePair<string, string>(x.Split('=')[0].Trim(), x.Split('=')[1].Trim()));
-                                        item.CertName = subData.First(p => p.Key == "CN").Value;
+                                        var subData = x509Certificate2.SubjectName.Decode(X500DistinguishedNameFlags.UseNewLines | X500DistinguishedNameFlags.DoNotUseQuotes).Split('\n')
+                                            .Select(x => new KeyValuePair<string, string>(x.Split('=')[0].Trim(), x.Substring(x.IndexOf('=') + 1).Trim()));
+                                        item.CertName = subData.FirstOrDefault(p => p.Key == "CN").Value;
                                         item.CertOrg = subData.FirstOrDefault(kn => kn.Key == "O").Value;
                                         CertsList.Add(item);
                                     }

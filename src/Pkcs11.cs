@@ -372,7 +372,7 @@ namespace BridaZo.Browser.Extension
 			{
 				// Add Signed Attribute SigningCertificateV2
 				// Create SigningCertificateV2
-				byte[] hash = System.Security.Cryptography.SHA256Managed.Create().ComputeHash(signCert.GetEncoded());
+				byte[] hash = System.Security.Cryptography.HashAlgorithm.Create(hashAlgorithm).ComputeHash(signCert.GetEncoded());
 				// The cached TBS bytes are parsed again to get the issuer name and serial number
 				// for the IssuerSerial reference.
 				BouncyOID.X509.TbsCertificateStructure tbsCertificate = BouncyOID.X509.TbsCertificateStructure.GetInstance(tbsSignCert);

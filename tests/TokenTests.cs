@@ -24,7 +24,7 @@ namespace BridaZo.Browser.Extension.Tests
             return request;
         }
 
-        static readonly object GenCSR = Request("GenCSR", new { certSubject = "CN=Token User, O=Test Org, C=IN", keyBits = 2048, hashAlgorithm = "SHA256",
+        static readonly object GenCSR = Request("GenCSR", new { certSubject = "CN=Token User, O=\"Test Org, Ltd\", C=IN", keyBits = 2048, hashAlgorithm = "SHA256",
             extensions = "{\"SubjectAlternativeName\":\"RFC822NAME=a@b.example;DNSNAME=b.example\"}" });
 
         static string ImportPayload(params string[] pemFiles)
@@ -42,7 +42,7 @@ namespace BridaZo.Browser.Extension.Tests
             Assert.Equal("SoftHSM v2", csrInfo.GetProperty("Model").GetString());
             var csr = new Org.BouncyCastle.Pkcs.Pkcs10CertificationRequest(Convert.FromBase64String(csrInfo.GetProperty("CSR").GetString()));
             Assert.True(csr.Verify());
-            Assert.Equal("CN=Token User,O=Test Org,C=IN", csr.GetCertificationRequestInfo().Subject.ToString());
+            Assert.Equal("CN=Token User,O=Test Org\\, Ltd,C=IN", csr.GetCertificationRequestInfo().Subject.ToString());
             Assert.Equal("GeneralNames:\n    1: a@b.example\n    2: b.example\n", Host.SubjectAltNames(csr).Replace("\r", ""));
 
             // The CA issues the certificate (its SAN is the one that the CSR asked for)
@@ -71,6 +71,7 @@ namespace BridaZo.Browser.Extension.Tests
             Environment.CurrentDirectory = Path.GetDirectoryName(Host.Exe);
             var listed = PKCS11SCUtils.GetSCCerts("/libsofthsm2.so", X509RevocationMode.NoCheck);
             Assert.Contains($"\"CertThumbprint\":\"{cert.Thumbprint}\",\"CertName\":\"Token User\"", listed.TxnOutcome);
+            Assert.Contains("\"CertOrg\":\"Test Org, Ltd\"", listed.TxnOutcome);
 
             Host.InDialog(Pin, "key 1 2 3 4 Return");
             var deleted = PKCS11CertDownloader.DelCertWithId("/libsofthsm2.so", CertificateId(cert));
