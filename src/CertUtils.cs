@@ -36,10 +36,10 @@ namespace BridaZo.Browser.Extension
             CSRExtensions? extensions = JsonSerializer.Deserialize<CSRExtensions>(UsrExtensions);
 
             int genNamesCount = 0;
-            if (!string.IsNullOrEmpty(extensions.SubjectAlternativeName))
+            if (!string.IsNullOrEmpty(extensions?.SubjectAlternativeName))
             {
-                var altNameToValue = extensions.SubjectAlternativeName.Split(";")
-                    .Select(x => new KeyValuePair<string, string>(x.Split("=")[0].Trim(), x.Split("=")[1].Trim()));
+                var altNameToValue = extensions.SubjectAlternativeName.Split(";").Select(x => x.Split(new[] { '=' }, 2)).Where(x => x.Length == 2)
+                    .Select(x => new KeyValuePair<string, string>(x[0].Trim(), x[1].Trim()));
                 var altNameStruct = new GeneralName[altNameToValue.Count()];
                 foreach (var nameVal in altNameToValue)
                 {

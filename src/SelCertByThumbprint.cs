@@ -51,11 +51,11 @@ namespace BridaZo.Browser.Extension
 
             if (string.IsNullOrEmpty(PAN))
             {
-                resp = SelCertByThumbPrintOrShowUI(CertThumbPrint);
+                resp = SelCertByThumbPrintOrShowUI(CertThumbPrint, X509RevokeMode);
                 return resp;
             }
 
-            X509Store store = new X509Store(StoreLocation.CurrentUser);
+            using X509Store store = new X509Store(StoreLocation.CurrentUser);
             store.Open(OpenFlags.OpenExistingOnly);
 
             X509Certificate2Collection collection = store.Certificates.Find(X509FindType.FindByKeyUsage, X509KeyUsageFlags.DigitalSignature, true);
@@ -118,7 +118,7 @@ namespace BridaZo.Browser.Extension
         {
             TxnResp resp = new TxnResp();
 
-            X509Chain ReCheckChain = new X509Chain();
+            using X509Chain ReCheckChain = new X509Chain();
             ReCheckChain.ChainPolicy.RevocationMode = X509RevokeMode;
             ReCheckChain.ChainPolicy.VerificationFlags = X509VerificationFlags.IgnoreWrongUsage;
             if (ReCheckChain.Build(cert))

@@ -72,6 +72,15 @@ namespace BridaZo.Browser.Extension.Tests
             Assert.Equal(Hash, ((Org.BouncyCastle.Asn1.Asn1OctetString)digest.AttrValues[0]).GetOctets());
             Assert.True(PublicKey.VerifyData(signer.GetEncodedSignedAttributes(), signer.GetSignature(), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1));
             Assert.Equal(UserCert.SerialNumber, signer.SignerID.SerialNumber.ToString(16).ToUpper().PadLeft(UserCert.SerialNumber.Length, '0'));
+
+            // The signing-certificate attribute, which this job leaves out, hashes the certificate with the algorithm that it names
+            var pkcs7 = new PKCS7(new[] { Program.BCX509CertParser.ReadCertificate(UserCert.RawData) }, "SHA384");
+            var attributes = new Org.BouncyCastle.Asn1.Cms.AttributeTable(pkcs7.GetAuthenticatedAttributeSet(Hash, "SHA384",
+                new SignatureAttributes { signedAttrib = new SignedAttributes { SigningCertificateV2 = true } }));
+            var certId = Org.BouncyCastle.Asn1.Ess.SigningCertificateV2.GetInstance(
+                attributes[Org.BouncyCastle.Asn1.Pkcs.PkcsObjectIdentifiers.IdAASigningCertificateV2].AttrValues[0]).GetCerts()[0];
+            Assert.Equal("2.16.840.1.101.3.4.2.2", certId.HashAlgorithm.Algorithm.Id);
+            Assert.Equal(SHA384.Create().ComputeHash(UserCert.RawData), certId.GetCertHash());
         }
 
         [Fact]
@@ -104,7 +113,7 @@ namespace BridaZo.Browser.Extension.Tests
             var listed = JsonDocument.Parse(Ask("GetCertificates", new { })).RootElement.EnumerateArray().Single();
             Assert.Equal(UserCert.Thumbprint, listed.GetProperty("CertThumbprint").GetString());
             Assert.Equal("Test User", listed.GetProperty("CertName").GetString());
-            Assert.Equal("Test Org", listed.GetProperty("CertOrg").GetString());
+            Assert.Equal("Test Org, Ltd", listed.GetProperty("CertOrg").GetString());
             Assert.Equal("user@test.example", listed.GetProperty("CertEMail").GetString());
             Assert.Equal(UserCert.NotAfter.ToString("dd-MMM-yyyy"), listed.GetProperty("CertExp").GetString());
         }
@@ -125,16 +134,21 @@ namespace BridaZo.Browser.Extension.Tests
             foreach (var found in new[] { Ask("ITReturnSign", new { hash, PAN = "abcde1234f ", certThumbPrint = "" }), Ask("ITReturnSign", new { hash }) })
                 Assert.True(PublicKey.VerifyHash(Hash, Convert.FromBase64String(found), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1));
             Assert.Equal("SDHost Error: Certificate for given PAN: ZZZZZ9999Z Not found.", Ask("ITReturnSign", new { hash, PAN = "ZZZZZ9999Z" }, 0));
+            // By thumbprint, the revocation check that the request asks for is made
+            string revoked = new X509Certificate2(Path.Combine(CertFolder, "revoked.cer")).Thumbprint;
+            Assert.StartsWith("SDHost Error: Certificate Status: Revoked", Ask("ITReturnSign", new { hash, certThumbPrint = revoked, x509RevocationMode = 1 }, 0));
         }
 
         [Fact]
-        public void UnknownThumbprintIsReportedAndTheHostGoesOn()
+        public void UnknownThumbprintOrMalformedHashIsReportedAndTheHostGoesOn()
         {
             var answers = Host.Run(
                 new { action = "SignHash", origin = "https://portal.example", hash = Convert.ToBase64String(Hash), certThumbPrint = "00FF" },
+                new { action = "SignHash", origin = "https://portal.example", hash = "not base64!", certThumbPrint = UserCert.Thumbprint },
                 new { action = "GetHostDetails" });
             Assert.Equal("SDHost Error: Certificate not found by given thumbprint.", answers[0].GetProperty("result").GetString());
-            Assert.Equal(1, answers[1].GetProperty("status_cd").GetInt32());
+            Assert.Equal(0, answers[1].GetProperty("status_cd").GetInt32());
+            Assert.Equal(1, answers[2].GetProperty("status_cd").GetInt32());
         }
     }
 }

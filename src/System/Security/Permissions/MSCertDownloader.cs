@@ -46,11 +46,7 @@ namespace BridaZo.Browser.Extension
             try
             {
                 CSRInfo csrInfo = new CSRInfo();
-                string strCN = subjectDistinguishedName.Split(',').Select(x =>
-                {
-                    var split = x.Split('=');
-                    return new KeyValuePair<string, string>(split[0].Trim(), split[1].Trim());
-                }).First(p => p.Key == "CN").Value;
+                string strCN = new X509Name(subjectDistinguishedName).GetValueList(X509Name.CN).First();
 
                 Uid = Guid.NewGuid().ToString();
 
@@ -218,6 +214,7 @@ namespace BridaZo.Browser.Extension
                             }
                             catch(Exception ex)
                             {
+                                importCertResp.TrustChainImportOutcome = "Error while importing Root Certificate in Certificate Store: " + ex.Message;
                                 Tools.WriteLog("MSCertDownloader :: Import Root Cert: Error: " + ex.Message + Environment.NewLine);
                             }
 
@@ -286,7 +283,7 @@ namespace BridaZo.Browser.Extension
         /// <returns></returns>
         public static IEnumerable<X509ChainElement> TryBuildCertificateChain(ImportCertReq importCertPL)
         {
-            X509Chain xchain = new X509Chain();
+            using X509Chain xchain = new X509Chain();
             foreach (var cert in importCertPL.TrustChainB64.Select(x => new X509Certificate2(System.Convert.FromBase64String(x))))
             {
                 xchain.ChainPolicy.ExtraStore.Add(cert);
@@ -296,12 +293,13 @@ namespace BridaZo.Browser.Extension
 
             var aCert = new X509Certificate2(System.Convert.FromBase64String(importCertPL.UserCertB64));
             var verified = xchain.Build(aCert);
-            if (!verified)
+            // A root that is not yet trusted is built all the same: this import adds it to the Root store
+            if (!verified && xchain.ChainStatus.Any(status => status.Status != X509ChainStatusFlags.UntrustedRoot))
             {
                 return null;
             }
 
-            return xchain.ChainElements.Cast<X509ChainElement>();
+            return xchain.ChainElements.Cast<X509ChainElement>().ToList();
         }
     }
 }
