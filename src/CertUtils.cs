@@ -30,6 +30,15 @@ namespace BridaZo.Browser.Extension
             throw new Exception($"Selected Certificate don't have private key or is not accessible.");
         }
 
+        /// <summary>
+        /// The subject's parts as name and value (CN, O, ...), one a line and unquoted, so a value may hold a comma or an equals sign
+        /// </summary>
+        public static IEnumerable<KeyValuePair<string, string>> GetSubjectParts(X509Certificate2 certificate)
+        {
+            return certificate.SubjectName.Decode(X500DistinguishedNameFlags.UseNewLines | X500DistinguishedNameFlags.DoNotUseQuotes).Split('\n')
+                .Select(x => new KeyValuePair<string, string>(x.Split('=')[0].Trim(), x.Substring(x.IndexOf('=') + 1).Trim()));
+        }
+
         public static DerSet? GetCSRExtensionDerSet(string? UsrExtensions)
         {
             var csrExtDict = new Dictionary<DerObjectIdentifier, X509Extension>();

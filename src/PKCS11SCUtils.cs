@@ -186,8 +186,7 @@ namespace BridaZo.Browser.Extension
                                             CertExp = x509Certificate2.NotAfter.ToString("dd-MMM-yyyy"),
                                             CertEMail = x509Certificate2.GetNameInfo(X509NameType.EmailName, false)
                                         };
-                                        var subData = x509Certificate2.SubjectName.Decode(X500DistinguishedNameFlags.UseNewLines | X500DistinguishedNameFlags.DoNotUseQuotes).Split('\n')
-                                            .Select(x => new KeyValuePair<string, string>(x.Split('=')[0].Trim(), x.Substring(x.IndexOf('=') + 1).Trim()));
+                                        var subData = CertUtils.GetSubjectParts(x509Certificate2);
                                         item.CertName = subData.FirstOrDefault(p => p.Key == "CN").Value;
                                         item.CertOrg = subData.FirstOrDefault(kn => kn.Key == "O").Value;
                                         CertsList.Add(item);

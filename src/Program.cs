@@ -89,19 +89,24 @@ public class Program
 			int InDataLen = 0;
 
 			// The length and the message may come in several pieces; only this message's bytes are read
+			int ReadFully(byte[] data)
+			{
+				int read = 0;
+				for (int n; read < data.Length; read += n)
+					if ((n = inputStream.Read(data, read, data.Length - read)) == 0)
+						break;
+				return read;
+			}
+
 			byte[] InDataArr = new byte[4];
-			for (int read = 0, n; read < 4; read += n)
-				if ((n = inputStream.Read(InDataArr, read, 4 - read)) == 0)
-					return null;
+			if (ReadFully(InDataArr) < 4)
+				return null;
 			InDataLen = BitConverter.ToInt32(InDataArr, 0);
 			if (InDataLen == 0)
 				return null;
 
 			byte[] buffer = new byte[InDataLen];
-			int bytesRead = 0;
-			for (int n; bytesRead < InDataLen; bytesRead += n)
-				if ((n = inputStream.Read(buffer, bytesRead, InDataLen - bytesRead)) == 0)
-					break;
+			int bytesRead = ReadFully(buffer);
 			txnResponse.TxnOutcome = Encoding.UTF8.GetString(buffer, 0, bytesRead);
 			Tools.WriteLog("In BufferData: " + txnResponse.TxnOutcome);
 			inputStream.Close();
@@ -534,8 +539,7 @@ public class Program
 								CertThumbprint = cert.Thumbprint,
 								CertExp = cert.NotAfter.ToString("dd-MMM-yyyy")
 							};
-							var certDN = cert.SubjectName.Decode(X500DistinguishedNameFlags.UseNewLines | X500DistinguishedNameFlags.DoNotUseQuotes).Split('\n')
-								.Select(x => new KeyValuePair<string, string>(x.Split('=')[0].Trim(), x.Substring(x.IndexOf('=') + 1).Trim()));
+							var certDN = CertUtils.GetSubjectParts(cert);
 							certAttribs.CertEMail = cert.GetNameInfo(X509NameType.EmailName, false);
 							certAttribs.CertName = certDN.FirstOrDefault(p => p.Key == "CN").Value;
 							certAttribs.CertOrg = certDN.FirstOrDefault(p => p.Key == "O").Value;

@@ -35,10 +35,8 @@ namespace BridaZo.Browser.Extension.Tests
                 var stdout = host.StandardOutput.BaseStream;
                 foreach (var item in requests)
                 {
-                    object request = item is Func<JsonElement, object> next ? next(answers.Last()) : item;
-                    byte[] data = Encoding.UTF8.GetBytes(request as string ?? JsonSerializer.Serialize(request));
-                    stdin.Write(BitConverter.GetBytes(data.Length), 0, 4);
-                    stdin.Write(data, 0, data.Length);
+                    byte[] frame = Frame(item is Func<JsonElement, object> next ? next(answers.Last()) : item);
+                    stdin.Write(frame, 0, frame.Length);
                     stdin.Flush();
                     JsonElement? answer = ReadAnswer(stdout);
                     if (answer == null)
@@ -92,6 +90,13 @@ namespace BridaZo.Browser.Extension.Tests
 
         public static string SubjectAltNames(Org.BouncyCastle.Pkcs.Pkcs10CertificationRequest csr) => Org.BouncyCastle.Asn1.X509.GeneralNames.GetInstance(
             csr.GetRequestedExtensions().GetExtensionParsedValue(Org.BouncyCastle.Asn1.X509.X509Extensions.SubjectAlternativeName)).ToString();
+
+        /// <summary>A request (JSON text, or an object to serialize) framed as the browser frames it, its text in UTF-8 unescaped</summary>
+        public static byte[] Frame(object request)
+        {
+            byte[] data = Encoding.UTF8.GetBytes(request as string ?? JsonSerializer.Serialize(request, Tools.RelaxedJsonEscaping));
+            return BitConverter.GetBytes(data.Length).Concat(data).ToArray();
+        }
 
         /// <summary>The next framed answer, null once the host has ended</summary>
         public static JsonElement? ReadAnswer(Stream stdout)

@@ -1,4 +1,3 @@
-using System.Text;
 using System.Text.Json;
 
 namespace BridaZo.Browser.Extension.Tests
@@ -31,7 +30,7 @@ namespace BridaZo.Browser.Extension.Tests
         {
             Host.AllowTestOrigin();
             string text = string.Concat(Enumerable.Repeat("é € ", 2000));
-            byte[] frames = Frame(new { action = "NoSuchAction", text, nonce = "1" }).Concat(Frame(new { action = "GetHostDetails", nonce = "2" })).ToArray();
+            byte[] frames = Host.Frame(new { action = "NoSuchAction", text, nonce = "1" }).Concat(Host.Frame(new { action = "GetHostDetails", nonce = "2" })).ToArray();
             using (var host = Host.Start())
             {
                 var stdin = host.StandardInput.BaseStream;
@@ -48,13 +47,6 @@ namespace BridaZo.Browser.Extension.Tests
                 Assert.Equal("SDHost Error: " + text, first?.GetProperty("result").GetString());
                 Assert.Equal("2", second?.GetProperty("nonce").GetString());
             }
-        }
-
-        /// <summary>A request framed as the browser frames it, its text in UTF-8 unescaped</summary>
-        static byte[] Frame(object request)
-        {
-            byte[] data = Encoding.UTF8.GetBytes(JsonSerializer.Serialize(request, Tools.RelaxedJsonEscaping));
-            return BitConverter.GetBytes(data.Length).Concat(data).ToArray();
         }
     }
 }
