@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Security;
 using System.Security.Cryptography.X509Certificates;
-using System.Security.Permissions;
 using System.Text.Json;         //System.Text.Json.dll
 using System.Text;
 using Org.BouncyCastle.Crypto.Parameters;
@@ -14,14 +13,6 @@ using Org.BouncyCastle.Asn1.Pkcs;
 using Org.BouncyCastle.Asn1.X509;
 using Org.BouncyCastle.Crypto.Signers;
 using Org.BouncyCastle.Math;
-
-namespace System.Security.Permissions
-{
-    class HostProtectionAttribute : Attribute
-    {
-
-    }
-}
 
 namespace BridaZo.Browser.Extension
 {
