@@ -242,9 +242,9 @@ namespace BridaZo.Browser.Extension
                                     importCertResp.TrustChainImportOutcome = importCertResp.TrustChainImportOutcome + $" {certsImported} CA Certificate(s) Imported Successfully in Certificate Store.";
                                 }
                             }
-                            catch(Exception ex1)
+                            catch(Exception ex)
                             {
-                                importCertResp.TrustChainImportOutcome = importCertResp.TrustChainImportOutcome + " Error while importing CA Certificate(s) in Certificate Store: " + ex1.Message;
+                                importCertResp.TrustChainImportOutcome = importCertResp.TrustChainImportOutcome + " Error while importing CA Certificate(s) in Certificate Store: " + ex.Message;
                             }
                         }
                         else

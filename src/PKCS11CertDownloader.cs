@@ -241,26 +241,26 @@ namespace BridaZo.Browser.Extension
             // Specify signing algorithm
 
             // Select mechanism and signature algorithm according to hash algorithm
-            IMechanism sha1_RSA_PKCS_Mechanism = null;
+            IMechanism signingMechanism = null;
             string Oid_SignatureAlgorithm = null;
             if (hashAlgorithm == "SHA1")
             {
-                sha1_RSA_PKCS_Mechanism = session.Factories.MechanismFactory.Create(CKM.CKM_SHA1_RSA_PKCS);
+                signingMechanism = session.Factories.MechanismFactory.Create(CKM.CKM_SHA1_RSA_PKCS);
                 Oid_SignatureAlgorithm = PkcsObjectIdentifiers.Sha1WithRsaEncryption.Id;
             }
             else if (hashAlgorithm == "SHA256")
             {
-                sha1_RSA_PKCS_Mechanism = session.Factories.MechanismFactory.Create(CKM.CKM_SHA256_RSA_PKCS);
+                signingMechanism = session.Factories.MechanismFactory.Create(CKM.CKM_SHA256_RSA_PKCS);
                 Oid_SignatureAlgorithm = PkcsObjectIdentifiers.Sha256WithRsaEncryption.Id;
             }
             else if (hashAlgorithm == "SHA384")
             {
-                sha1_RSA_PKCS_Mechanism = session.Factories.MechanismFactory.Create(CKM.CKM_SHA384_RSA_PKCS);
+                signingMechanism = session.Factories.MechanismFactory.Create(CKM.CKM_SHA384_RSA_PKCS);
                 Oid_SignatureAlgorithm = PkcsObjectIdentifiers.Sha384WithRsaEncryption.Id;
             }
             else if (hashAlgorithm == "SHA512")
             {
-                sha1_RSA_PKCS_Mechanism = session.Factories.MechanismFactory.Create(CKM.CKM_SHA512_RSA_PKCS);
+                signingMechanism = session.Factories.MechanismFactory.Create(CKM.CKM_SHA512_RSA_PKCS);
                 Oid_SignatureAlgorithm = PkcsObjectIdentifiers.Sha512WithRsaEncryption.Id;
             }
 
@@ -278,7 +278,7 @@ namespace BridaZo.Browser.Extension
             var dataToSign = pkcs10Generator.GetCertificationRequestInfo();
 
             // Sign data with private key on card
-            byte[] signature = session.Sign(sha1_RSA_PKCS_Mechanism, privateKeyHandle, pkcs10Generator.GetDataToSign());
+            byte[] signature = session.Sign(signingMechanism, privateKeyHandle, pkcs10Generator.GetDataToSign());
 
             // Add signature to PKCS#10 request
             pkcs10Generator.SignRequest(new DerBitString(signature));

@@ -26,15 +26,15 @@ namespace BridaZo.Browser.Extension
             SCDetailsResp scDetailsResp = new SCDetailsResp();
             try
             {
-                string? pKCS11LibraryPath = @"C:\Windows\System32\" + PKCS11Lib;
-                if (!IsInsideLibraryFolder(pKCS11LibraryPath) || !System.IO.File.Exists(pKCS11LibraryPath))
+                string? pkcs11LibraryPath = @"C:\Windows\System32\" + PKCS11Lib;
+                if (!IsInsideLibraryFolder(pkcs11LibraryPath) || !System.IO.File.Exists(pkcs11LibraryPath))
                 {
                     resp.IsSuccess = false;
-                    resp.TxnOutcome = $"Required Smartcard driver {pKCS11LibraryPath} not found. Install token drivers and try again.";
+                    resp.TxnOutcome = $"Required Smartcard driver {pkcs11LibraryPath} not found. Install token drivers and try again.";
                     return resp;
                 }
 
-                using (IPkcs11Library pkcs11Library = Factories.Pkcs11LibraryFactory.LoadPkcs11Library(Factories, pKCS11LibraryPath, AppType.MultiThreaded))
+                using (IPkcs11Library pkcs11Library = Factories.Pkcs11LibraryFactory.LoadPkcs11Library(Factories, pkcs11LibraryPath, AppType.MultiThreaded))
                 {
 
                     ISlot? usableSlot = PKCS11CertDownloader.GetUsableSlot(pkcs11Library);
@@ -112,15 +112,15 @@ namespace BridaZo.Browser.Extension
             
             try
             {
-                string? pKCS11LibraryPath = @"C:\Windows\System32\" + PKCS11Lib;
-                if (!IsInsideLibraryFolder(pKCS11LibraryPath) || !System.IO.File.Exists(pKCS11LibraryPath))
+                string? pkcs11LibraryPath = @"C:\Windows\System32\" + PKCS11Lib;
+                if (!IsInsideLibraryFolder(pkcs11LibraryPath) || !System.IO.File.Exists(pkcs11LibraryPath))
                 {
                     resp.IsSuccess = false;
-                    resp.TxnOutcome = $"Required Smartcard driver {pKCS11LibraryPath} not found. Install token drivers and try again.";
+                    resp.TxnOutcome = $"Required Smartcard driver {pkcs11LibraryPath} not found. Install token drivers and try again.";
                     return resp;
                 }
 
-                using (IPkcs11Library pkcs11Library = Factories.Pkcs11LibraryFactory.LoadPkcs11Library(Factories, pKCS11LibraryPath, AppType.MultiThreaded))
+                using (IPkcs11Library pkcs11Library = Factories.Pkcs11LibraryFactory.LoadPkcs11Library(Factories, pkcs11LibraryPath, AppType.MultiThreaded))
                 {
 
                     ISlot? usableSlot = PKCS11CertDownloader.GetUsableSlot(pkcs11Library);
@@ -188,7 +188,7 @@ namespace BridaZo.Browser.Extension
                                         };
                                         var subData = CertUtils.GetSubjectParts(x509Certificate2);
                                         item.CertName = subData.FirstOrDefault(p => p.Key == "CN").Value;
-                                        item.CertOrg = subData.FirstOrDefault(kn => kn.Key == "O").Value;
+                                        item.CertOrg = subData.FirstOrDefault(p => p.Key == "O").Value;
                                         CertsList.Add(item);
                                     }
                                 }

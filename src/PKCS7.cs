@@ -14,7 +14,7 @@ using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using Org.BouncyCastle.X509;
-using BouncyOID = Org.BouncyCastle.Asn1;
+using Asn1 = Org.BouncyCastle.Asn1;
 
 namespace BridaZo.Browser.Extension
 {
@@ -138,148 +138,148 @@ namespace BridaZo.Browser.Extension
 		/// <param name="digestEncryptionAlgorithmOid">the OID of the signing algorithm</param>
 		/// <param name="sigAttribs">signature options such as content type and SignedData version</param>
 		/// <returns>the bytes for the PKCS7-Signed data</returns>
-		public virtual byte[] GetEncodedPKCS7(byte[] externalDigest, BouncyOID.Asn1Encodable SignedAttribSet, string digestEncryptionAlgorithmOid, SignatureAttributes sigAttribs)
+		public virtual byte[] GetEncodedPKCS7(byte[] externalDigest, Asn1.Asn1Encodable SignedAttribSet, string digestEncryptionAlgorithmOid, SignatureAttributes sigAttribs)
 		{
 			// Collection of Hashing Algoritms
-			BouncyOID.Asn1EncodableVector digestAlgorithms = new BouncyOID.Asn1EncodableVector();
+			Asn1.Asn1EncodableVector digestAlgorithms = new Asn1.Asn1EncodableVector();
 
 			// Loop each element of Dictionary variable
 			foreach (string element_key in digestalgos.Keys)
 			{
 				//Add the digestAlgorithm into the digestAlgorithms
-				BouncyOID.Asn1EncodableVector digestAlgorithm = new BouncyOID.Asn1EncodableVector();
+				Asn1.Asn1EncodableVector digestAlgorithm = new Asn1.Asn1EncodableVector();
 
 				// Assign OID
-				digestAlgorithm.Add(new BouncyOID.DerObjectIdentifier(element_key));
+				digestAlgorithm.Add(new Asn1.DerObjectIdentifier(element_key));
 
 				// Add Value as NULL
-				digestAlgorithm.Add(BouncyOID.DerNull.Instance);
+				digestAlgorithm.Add(Asn1.DerNull.Instance);
 
 				// Add elememnt to Collection
-				digestAlgorithms.Add(new BouncyOID.DerSequence(digestAlgorithm));
+				digestAlgorithms.Add(new Asn1.DerSequence(digestAlgorithm));
 			}
 
 			// Create ContentInfo sequence
-			BouncyOID.Asn1EncodableVector v;
+			Asn1.Asn1EncodableVector v;
 			// The vector v is reused for several structures and is replaced with a new one before
 			// each use.
-			v = new BouncyOID.Asn1EncodableVector();
+			v = new Asn1.Asn1EncodableVector();
 
 			// Data ContentInfo. https://datatracker.ietf.org/doc/html/rfc5652#section-4
 			if (sigAttribs?.signedAttrib?.ContentType == 5)
             {
 				// OID.1.2.840.113549.1.7.5
-				v.Add(new BouncyOID.DerObjectIdentifier("1.2.840.113549.1.7.5"));
+				v.Add(new Asn1.DerObjectIdentifier("1.2.840.113549.1.7.5"));
 			}
             else
             {
 				// OID.1.2.840.113549.1.7.1
-				v.Add(new BouncyOID.DerObjectIdentifier("1.2.840.113549.1.7.1"));
+				v.Add(new Asn1.DerObjectIdentifier("1.2.840.113549.1.7.1"));
 			}
 
 			// PKCS7 ContenInfo Sequence
-			BouncyOID.DerSequence contentinfo = new BouncyOID.DerSequence(v);
+			Asn1.DerSequence contentinfo = new Asn1.DerSequence(v);
 
 			// Collection of  Certificates https://www.ietf.org/rfc/rfc2630.txt #5.1.2
-			v = new BouncyOID.Asn1EncodableVector();
+			v = new Asn1.Asn1EncodableVector();
 			// Each certificate is parsed back from its DER bytes into an ASN.1 object; as a DER
 			// SET the certificates are ordered by encoding, not by chain position.
 			foreach (X509Certificate cert in certs)
 			{
 				// Create ASN1 Input Stream fro Certificate encoded
-				var tis = new BouncyOID.Asn1InputStream(new MemoryStream(cert.GetEncoded()));
+				var tis = new Asn1.Asn1InputStream(new MemoryStream(cert.GetEncoded()));
 				// Add the individual Certificate
 				v.Add(tis.ReadObject());
 			}
 			// Create single collection for all certs 
-			BouncyOID.DerSet dercertificates = new BouncyOID.DerSet(v);
+			Asn1.DerSet dercertificates = new Asn1.DerSet(v);
 
 			// SignerInfo https://www.ietf.org/rfc/rfc2630.txt #5.3
-			BouncyOID.Asn1EncodableVector signerinfo = new BouncyOID.Asn1EncodableVector();
+			Asn1.Asn1EncodableVector signerinfo = new Asn1.Asn1EncodableVector();
 
 			// Add Version. Signers Version
-			signerinfo.Add(new BouncyOID.DerInteger(signerversion));
+			signerinfo.Add(new Asn1.DerInteger(signerversion));
 			// IssuerAndSerialNumber identifies the signer's certificate, with the issuer read from
 			// the TBS bytes cached in the constructor.
-			BouncyOID.Asn1EncodableVector issuerAndSerialNumber = new BouncyOID.Asn1EncodableVector();
+			Asn1.Asn1EncodableVector issuerAndSerialNumber = new Asn1.Asn1EncodableVector();
 
 			// Add Issuer of Signer Certificate to signingInfo
 			issuerAndSerialNumber.Add(CertificateInfo.GetIssuer(tbsSignCert));
 
 			// Add Signer Certificate Serial Number to signingInfo
-			issuerAndSerialNumber.Add(new BouncyOID.DerInteger(signCert.SerialNumber));
+			issuerAndSerialNumber.Add(new Asn1.DerInteger(signCert.SerialNumber));
 			// CMS fixes the SignerInfo field order: version, signer ID, digest algorithm, optional
 			// signed attributes, signature algorithm, signature.
-			signerinfo.Add(new BouncyOID.DerSequence(issuerAndSerialNumber));
+			signerinfo.Add(new Asn1.DerSequence(issuerAndSerialNumber));
 
 			// Hash Signing Algorithm
-			v = new BouncyOID.Asn1EncodableVector();
-			v.Add(new BouncyOID.DerObjectIdentifier(digestAlgorithmOid));
+			v = new Asn1.Asn1EncodableVector();
+			v.Add(new Asn1.DerObjectIdentifier(digestAlgorithmOid));
 
 			// Add Value as NULL
-			v.Add(BouncyOID.DerNull.Instance);
-			signerinfo.Add(new BouncyOID.DerSequence(v));
+			v.Add(Asn1.DerNull.Instance);
+			signerinfo.Add(new Asn1.DerSequence(v));
 
 			// Added as [0] IMPLICIT; when null, the SignerInfo carries no signed attributes.
 			if (SignedAttribSet != null)
 			{
 				// Add the signerInfo authenticatedAttributes see eContent https://www.ietf.org/rfc/rfc2630.txt #5.1.4
-				signerinfo.Add(new BouncyOID.DerTaggedObject(false, 0, SignedAttribSet));
+				signerinfo.Add(new Asn1.DerTaggedObject(false, 0, SignedAttribSet));
 			}
 
 			// Encryption Algorithm
-			v = new BouncyOID.Asn1EncodableVector();
+			v = new Asn1.Asn1EncodableVector();
 			// The signature algorithm OID comes from the caller and is written with NULL
 			// parameters.
-			v.Add(new BouncyOID.DerObjectIdentifier(digestEncryptionAlgorithmOid));
+			v.Add(new Asn1.DerObjectIdentifier(digestEncryptionAlgorithmOid));
 			
 			// Add Value as NULL
-			v.Add(BouncyOID.DerNull.Instance);
-			signerinfo.Add(new BouncyOID.DerSequence(v));
+			v.Add(Asn1.DerNull.Instance);
+			signerinfo.Add(new Asn1.DerSequence(v));
 
 			if (externalDigest != null)
 			{
 				// Add the Externally Generated Digest.
-				BouncyOID.DerOctetString doDigest = new BouncyOID.DerOctetString(externalDigest);
+				Asn1.DerOctetString doDigest = new Asn1.DerOctetString(externalDigest);
 				// The external signature bytes become the OCTET STRING that closes the SignerInfo.
 				signerinfo.Add(doDigest);
 			}
 
 			// Create SignedData sequence
-			v = new BouncyOID.Asn1EncodableVector();
+			v = new Asn1.Asn1EncodableVector();
 			// With SignatureAttributes given, its SignedDataVersion is used even when its
 			// signedAttrib is null.
 			if (sigAttribs != null)
 			{
 				// Add Signed Data Version to the SignedData
-				v.Add(new BouncyOID.DerInteger(sigAttribs.SignedDataVersion));
+				v.Add(new Asn1.DerInteger(sigAttribs.SignedDataVersion));
 			}
 			else
 			{
-				v.Add(new BouncyOID.DerInteger(signerversion));
+				v.Add(new Asn1.DerInteger(signerversion));
 			}
 			// Add Digest Algorithms to the SignedData
-			v.Add(new BouncyOID.DerSet(digestAlgorithms));
+			v.Add(new Asn1.DerSet(digestAlgorithms));
 			// Add ContentInfo data to the SignedData
 			v.Add(contentinfo);
 			// Add Certificates data to the SignedData
-			v.Add(new BouncyOID.DerTaggedObject(false, 0, dercertificates));
+			v.Add(new Asn1.DerTaggedObject(false, 0, dercertificates));
 			// Add SignerInfo elements data to the SignedData
-			v.Add(new BouncyOID.DerSet(new BouncyOID.DerSequence(signerinfo)));
+			v.Add(new Asn1.DerSet(new Asn1.DerSequence(signerinfo)));
 
 			// Create outer ContentInfo sequence
-			BouncyOID.Asn1EncodableVector outerv = new BouncyOID.Asn1EncodableVector();
+			Asn1.Asn1EncodableVector outerv = new Asn1.Asn1EncodableVector();
 
 			// Add OID to the outer sequence
-			outerv.Add(new BouncyOID.DerObjectIdentifier("1.2.840.113549.1.7.2"));
+			outerv.Add(new Asn1.DerObjectIdentifier("1.2.840.113549.1.7.2"));
 
 			// Add SignedData to the outer sequence
-			outerv.Add(new BouncyOID.DerTaggedObject(0, new BouncyOID.DerSequence(v)));
+			outerv.Add(new Asn1.DerTaggedObject(0, new Asn1.DerSequence(v)));
 
 			// Encode PKCS7 object
 			MemoryStream bOut = new MemoryStream();
-			BouncyOID.Asn1OutputStream dout = BouncyOID.Asn1OutputStream.Create(bOut);
-			dout.WriteObject(new BouncyOID.DerSequence(outerv));
+			Asn1.Asn1OutputStream dout = Asn1.Asn1OutputStream.Create(bOut);
+			dout.WriteObject(new Asn1.DerSequence(outerv));
 			// Closing flushes everything into bOut; MemoryStream.ToArray still works after the
 			// stream is closed.
 			dout.Close();
@@ -295,49 +295,49 @@ namespace BridaZo.Browser.Extension
 		/// <param name="hashAlgorithm">Hashing Algorithm used for the signing certificate reference</param>
 		/// <param name="sigAttribs">Various signature qualifiers</param>
 		/// <returns>DerSet</returns>
-		public BouncyOID.DerSet GetAuthenticatedAttributeSet(byte[] HashToSign, string hashAlgorithm, SignatureAttributes sigAttribs)
+		public Asn1.DerSet GetAuthenticatedAttributeSet(byte[] HashToSign, string hashAlgorithm, SignatureAttributes sigAttribs)
 		{
 			// Add authenticatedAttributes https://www.ietf.org/rfc/rfc5652.txt #11.1 #11.2 and #11.3
-			BouncyOID.Asn1EncodableVector attribute = new BouncyOID.Asn1EncodableVector();
+			Asn1.Asn1EncodableVector attribute = new Asn1.Asn1EncodableVector();
 
 			// Contetent Type
-			BouncyOID.Asn1EncodableVector v1 = new BouncyOID.Asn1EncodableVector();
+			Asn1.Asn1EncodableVector v1 = new Asn1.Asn1EncodableVector();
 			// Each attribute is built by hand as SEQUENCE { OID, SET { value } }, the same shape
 			// the Cms.Attribute objects below produce.
-			v1.Add(BouncyOID.Pkcs.PkcsObjectIdentifiers.Pkcs9AtContentType);
+			v1.Add(Asn1.Pkcs.PkcsObjectIdentifiers.Pkcs9AtContentType);
 
 			// Content Type ID
 			if (sigAttribs?.signedAttrib?.ContentType == 5)
 			{
 				// OID.1.2.840.113549.1.7.5
-				v1.Add(new BouncyOID.DerSet(new BouncyOID.DerObjectIdentifier("1.2.840.113549.1.7.5")));
+				v1.Add(new Asn1.DerSet(new Asn1.DerObjectIdentifier("1.2.840.113549.1.7.5")));
 			}
 			else
 			{
 				// OID.1.2.840.113549.1.7.1
-				v1.Add(new BouncyOID.DerSet(new BouncyOID.DerObjectIdentifier("1.2.840.113549.1.7.1")));
+				v1.Add(new Asn1.DerSet(new Asn1.DerObjectIdentifier("1.2.840.113549.1.7.1")));
 			}
 
 			// Add attribute ContentType
-			attribute.Add(new BouncyOID.DerSequence(v1));
+			attribute.Add(new Asn1.DerSequence(v1));
 
 			// Add attribute MessageDigest
-			v1 = new BouncyOID.Asn1EncodableVector();
+			v1 = new Asn1.Asn1EncodableVector();
 
 			// Message Digest Object ID
-			v1.Add(BouncyOID.Pkcs.PkcsObjectIdentifiers.Pkcs9AtMessageDigest);
+			v1.Add(Asn1.Pkcs.PkcsObjectIdentifiers.Pkcs9AtMessageDigest);
 
 			// Message Digest Value
-			v1.Add(new BouncyOID.DerSet(new BouncyOID.DerOctetString(HashToSign)));
+			v1.Add(new Asn1.DerSet(new Asn1.DerOctetString(HashToSign)));
 
 			// Add attribute MessageDigest
-			attribute.Add(new BouncyOID.DerSequence(v1));
+			attribute.Add(new Asn1.DerSequence(v1));
 
 			// Check requirements for Signed Time attribute is required
 			if (sigAttribs?.signedAttrib?.SigningTime == true)
 			{
 				// Add SigningTime see RFC 3126. CAdES-BES specifications requires SigningTime be added as part of SignedAttributes
-				attribute.Add(new BouncyOID.Cms.Attribute(BouncyOID.Pkcs.PkcsObjectIdentifiers.Pkcs9AtSigningTime, new BouncyOID.DerSet(new BouncyOID.DerUtcTime(DateTime.Now, TwoDigitYearMax))));
+				attribute.Add(new Asn1.Cms.Attribute(Asn1.Pkcs.PkcsObjectIdentifiers.Pkcs9AtSigningTime, new Asn1.DerSet(new Asn1.DerUtcTime(DateTime.Now, TwoDigitYearMax))));
 			}
 
 			// SignaturePolicyHash, SignaturePolicyID and SignaturePolicyUrl must all be set; a
@@ -348,22 +348,22 @@ namespace BridaZo.Browser.Extension
 				byte[] policyHash = HexStringToByteArray(sigAttribs.signedAttrib.SignaturePolicyHash);
 
 				// Create SigPolicyQualifierInfo
-				BouncyOID.Esf.SigPolicyQualifierInfo qualInfo = new BouncyOID.Esf.SigPolicyQualifierInfo(
-					new BouncyOID.DerObjectIdentifier("1.2.840.113549.1.9.16.5.1"), new BouncyOID.DerIA5String(sigAttribs.signedAttrib.SignaturePolicyUrl));
+				Asn1.Esf.SigPolicyQualifierInfo qualInfo = new Asn1.Esf.SigPolicyQualifierInfo(
+					new Asn1.DerObjectIdentifier("1.2.840.113549.1.9.16.5.1"), new Asn1.DerIA5String(sigAttribs.signedAttrib.SignaturePolicyUrl));
 
 				// Create OtherHashAlgAndValue
-				BouncyOID.Esf.OtherHashAlgAndValue otherHashAlgAndValue = new BouncyOID.Esf.OtherHashAlgAndValue(
-					new BouncyOID.X509.AlgorithmIdentifier(new BouncyOID.DerObjectIdentifier(CryptoConfig.MapNameToOID(sigAttribs.signedAttrib.SignaturePolicyHashAlg))), new BouncyOID.DerOctetString(policyHash));
+				Asn1.Esf.OtherHashAlgAndValue otherHashAlgAndValue = new Asn1.Esf.OtherHashAlgAndValue(
+					new Asn1.X509.AlgorithmIdentifier(new Asn1.DerObjectIdentifier(CryptoConfig.MapNameToOID(sigAttribs.signedAttrib.SignaturePolicyHashAlg))), new Asn1.DerOctetString(policyHash));
 
 				// Create SignaturePolicyId
-				BouncyOID.Esf.SignaturePolicyId signaturePolicyId = new BouncyOID.Esf.SignaturePolicyId(
-					BouncyOID.DerObjectIdentifier.GetInstance(new BouncyOID.DerObjectIdentifier(sigAttribs.signedAttrib.SignaturePolicyID)), otherHashAlgAndValue, qualInfo);
+				Asn1.Esf.SignaturePolicyId signaturePolicyId = new Asn1.Esf.SignaturePolicyId(
+					Asn1.DerObjectIdentifier.GetInstance(new Asn1.DerObjectIdentifier(sigAttribs.signedAttrib.SignaturePolicyID)), otherHashAlgAndValue, qualInfo);
 
 				// Create SignaturePolicyIdentifier
-				BouncyOID.DerObjectIdentifier policyIdentifierOid = new BouncyOID.DerObjectIdentifier("1.2.840.113549.1.9.16.2.15");
+				Asn1.DerObjectIdentifier policyIdentifierOid = new Asn1.DerObjectIdentifier("1.2.840.113549.1.9.16.2.15");
 
 				// Add Attribute
-				attribute.Add(new BouncyOID.Cms.Attribute(policyIdentifierOid, new BouncyOID.DerSet(signaturePolicyId)));
+				attribute.Add(new Asn1.Cms.Attribute(policyIdentifierOid, new Asn1.DerSet(signaturePolicyId)));
 			}
 
 			// Check requirements for signed attribute SigningCertificateV2 is required for CAdES-BES. RFC 5816.
@@ -375,20 +375,20 @@ namespace BridaZo.Browser.Extension
 				byte[] hash = System.Security.Cryptography.HashAlgorithm.Create(hashAlgorithm).ComputeHash(signCert.GetEncoded());
 				// The cached TBS bytes are parsed again to get the issuer name and serial number
 				// for the IssuerSerial reference.
-				BouncyOID.X509.TbsCertificateStructure tbsCertificate = BouncyOID.X509.TbsCertificateStructure.GetInstance(tbsSignCert);
+				Asn1.X509.TbsCertificateStructure tbsCertificate = Asn1.X509.TbsCertificateStructure.GetInstance(tbsSignCert);
 				// The issuer is wrapped as a single GeneralName, paired with the serial number,
 				// inside EssCertIDv2.
-				BouncyOID.X509.IssuerSerial issuerSerial = new BouncyOID.X509.IssuerSerial(new BouncyOID.X509.GeneralNames(new BouncyOID.X509.GeneralName(tbsCertificate.Issuer)), tbsCertificate.SerialNumber);
+				Asn1.X509.IssuerSerial issuerSerial = new Asn1.X509.IssuerSerial(new Asn1.X509.GeneralNames(new Asn1.X509.GeneralName(tbsCertificate.Issuer)), tbsCertificate.SerialNumber);
 
 				// Create CertID for CertificateV2
-				BouncyOID.Ess.SigningCertificateV2 sc2 = new BouncyOID.Ess.SigningCertificateV2(
-					new BouncyOID.Ess.EssCertIDv2(new BouncyOID.X509.AlgorithmIdentifier(new BouncyOID.DerObjectIdentifier(CryptoConfig.MapNameToOID(hashAlgorithm))), hash, issuerSerial));
+				Asn1.Ess.SigningCertificateV2 sc2 = new Asn1.Ess.SigningCertificateV2(
+					new Asn1.Ess.EssCertIDv2(new Asn1.X509.AlgorithmIdentifier(new Asn1.DerObjectIdentifier(CryptoConfig.MapNameToOID(hashAlgorithm))), hash, issuerSerial));
 				// Add SigningCertificateV2
-				attribute.Add(new BouncyOID.Cms.Attribute(BouncyOID.Pkcs.PkcsObjectIdentifiers.IdAASigningCertificateV2, new BouncyOID.DerSet(sc2)));
+				attribute.Add(new Asn1.Cms.Attribute(Asn1.Pkcs.PkcsObjectIdentifiers.IdAASigningCertificateV2, new Asn1.DerSet(sc2)));
 			}
 
 			// Return as Set
-			return new BouncyOID.DerSet(attribute);
+			return new Asn1.DerSet(attribute);
 		} // GetAuthenticatedAttributeSet
 
 		/// <summary>

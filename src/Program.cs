@@ -57,23 +57,23 @@ public class Program
 
 		Tools.WriteLog("Entering in MAIN");
 
-		TxnResp? _inputString;
-		while ((_inputString = ReadBuffer()) != null)
+		TxnResp? txnResp;
+		while ((txnResp = ReadBuffer()) != null)
 		{
-			if (!_inputString.IsSuccess || _inputString.TxnOutcome == null)
+			if (!txnResp.IsSuccess || txnResp.TxnOutcome == null)
 				break;
 			SDExtReq? InData = null;
 			try
 			{
-				InData = JsonSerializer.Deserialize<SDExtReq>(_inputString.TxnOutcome);
+				InData = JsonSerializer.Deserialize<SDExtReq>(txnResp.TxnOutcome);
 			}
 			catch (JsonException e)
 			{
-				_inputString = new TxnResp { IsSuccess = false, TxnOutcome = e.Message };
+				txnResp = new TxnResp { IsSuccess = false, TxnOutcome = e.Message };
 			}
 			if (InData != null)
-				_inputString = await ProcessMessage(InData);
-			ReturnResult(_inputString);
+				txnResp = await ProcessMessage(InData);
+			ReturnResult(txnResp);
 			if (InData?.action == "exit")
 				break;
 		}

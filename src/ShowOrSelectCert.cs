@@ -25,10 +25,10 @@ namespace BridaZo.Browser.Extension
                     resp.IsSuccess = true;
                     resp.SelCertficate = collection[0];
 
-                    var ckst = GetCertificateStatus(resp.SelCertficate, X509RevokeMode);
-                    if (ckst.IsSuccess == false)
+                    var certStatusResp = GetCertificateStatus(resp.SelCertficate, X509RevokeMode);
+                    if (certStatusResp.IsSuccess == false)
                     {
-                        resp.TxnOutcome = ckst.TxnOutcome;
+                        resp.TxnOutcome = certStatusResp.TxnOutcome;
                         resp.IsSuccess = false;
                     }
                 }

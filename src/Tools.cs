@@ -172,35 +172,35 @@ namespace BridaZo.Browser.Extension
             {
                 IsSuccess = true
             };
-            string? _FileToCreateName = "";
+            string? FileToCreate = "";
             try
             {
                 string FileName = @"BridaZo.Browser.Extension.Payload.chrome_manifest.json";
-                _FileToCreateName = @"chrome_manifest.json";
-                ExtractFileFromEmbededResources(FileName, _FileToCreateName);
+                FileToCreate = @"chrome_manifest.json";
+                ExtractFileFromEmbededResources(FileName, FileToCreate);
 
                 FileName = @"BridaZo.Browser.Extension.Payload.sd_chrome_extension_3_2_2.crx";
-                _FileToCreateName = @"sd_chrome_extension_3_2_2.crx";
-                ExtractFileFromEmbededResources(FileName, _FileToCreateName);
+                FileToCreate = @"sd_chrome_extension_3_2_2.crx";
+                ExtractFileFromEmbededResources(FileName, FileToCreate);
 
                 FileName = @"BridaZo.Browser.Extension.Payload.firefox_manifest.json";
-                _FileToCreateName = @"firefox_manifest.json";
-                ExtractFileFromEmbededResources(FileName, _FileToCreateName);
+                FileToCreate = @"firefox_manifest.json";
+                ExtractFileFromEmbededResources(FileName, FileToCreate);
 
                 FileName = @"BridaZo.Browser.Extension.Payload.sd_firefox_extension@bridazo_3_2_2.xpi";
-                _FileToCreateName = @"sd_firefox_extension@bridazo_3_2_2.xpi";
-                ExtractFileFromEmbededResources(FileName, _FileToCreateName);
+                FileToCreate = @"sd_firefox_extension@bridazo_3_2_2.xpi";
+                ExtractFileFromEmbededResources(FileName, FileToCreate);
 
                 FileName = @"BridaZo.Browser.Extension.Payload.edge_manifest.json";
-                _FileToCreateName = @"edge_manifest.json";
-                ExtractFileFromEmbededResources(FileName, _FileToCreateName);
+                FileToCreate = @"edge_manifest.json";
+                ExtractFileFromEmbededResources(FileName, FileToCreate);
 
                 resp.TxnOutcome = "Extension Files, Manifests, Updater Extracted Successfully.";
             }
             catch (Exception ex)
             {
                 resp.IsSuccess = false;
-                resp.TxnOutcome = $"Error Extracting file {_FileToCreateName}: {ex.Message}";
+                resp.TxnOutcome = $"Error Extracting file {FileToCreate}: {ex.Message}";
                 WriteLog($"ExtractPayload() Exception: {ex.ToString()}");
             }
             return resp;

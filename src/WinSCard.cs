@@ -30,7 +30,7 @@ namespace BridaZo.Browser.Extension
             int Disposition);
 
         [DllImport("WinScard.dll", EntryPoint = "SCardListReadersA", CharSet = CharSet.Ansi)]
-        private static extern int SCardListReadersW(
+        private static extern int SCardListReadersA(
             IntPtr hContext, byte[] mszGroups, byte[] mszReaders, ref uint pcchReaders);
 
         const uint SCARD_S_SUCCESS = 0;
@@ -61,7 +61,7 @@ namespace BridaZo.Browser.Extension
                 byte[] bytes = null;
                 uint len = 0;
 
-                retVal = SCardListReadersW(IntPtr.Zero, null, null, ref len);
+                retVal = SCardListReadersA(IntPtr.Zero, null, null, ref len);
                 if (retVal != SCARD_S_SUCCESS)
                 {
                     resp.TxnOutcome = "WinSCard GetPCSCReader: ListReaders Error: " + retVal.ToString();
@@ -69,7 +69,7 @@ namespace BridaZo.Browser.Extension
                 }
 
                 bytes = new byte[len];
-                retVal = SCardListReadersW(IntPtr.Zero, null, bytes, ref len);
+                retVal = SCardListReadersA(IntPtr.Zero, null, bytes, ref len);
 
                 if (retVal != SCARD_S_SUCCESS)
                 {
