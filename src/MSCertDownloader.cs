@@ -115,7 +115,6 @@ namespace BridaZo.Browser.Extension
             {
                 var subject = new X509Name(subjectDistinguishedName);
                 var csr = new Pkcs10CertificationRequestDelaySigned(pkcsSignatureAlg, subject, publicKey, attributes);
-                var info = csr.GetCertificationRequestInfo();
                 byte[] sig = rsa.SignData(csr.GetDataToSign(), hashAlgorithm);
                 csr.SignRequest(new DerBitString(sig));
 
@@ -150,7 +149,6 @@ namespace BridaZo.Browser.Extension
                     }
                     else
                     {
-                        var Type = Tools.HKLM_GetString(@"SOFTWARE\WOW6432Node\Microsoft\Cryptography\Defaults\Provider\\" + ProviderName, "Type");
                         // Read the certificate from the payload
                         X509Certificate2 aCert = new X509Certificate2(System.Convert.FromBase64String(importCertPL.UserCertB64));
 
@@ -163,7 +161,7 @@ namespace BridaZo.Browser.Extension
                             return txnResp;
                         }
 
-                        X509Certificate2 aCertWithPvtKey = aCert.CopyWithPrivateKey((RSA)RSAGenKeyPair);
+                        X509Certificate2 aCertWithPvtKey = aCert.CopyWithPrivateKey(RSAGenKeyPair);
                         // Add to the store.
                         store.Add(aCertWithPvtKey);
                         store.Add(aCert); //to enable point of record

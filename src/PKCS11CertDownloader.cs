@@ -273,9 +273,7 @@ namespace BridaZo.Browser.Extension
             }
 
             var pkcs10Generator = new Pkcs10CertificationRequestDelaySigned(Oid_SignatureAlgorithm,
-                 new X509Name(subjectDistinguishedName), bouncyCastlePublicKey, (Asn1Set)extns);
-
-            var dataToSign = pkcs10Generator.GetCertificationRequestInfo();
+                 new X509Name(subjectDistinguishedName), bouncyCastlePublicKey, extns);
 
             // Sign data with private key on card
             byte[] signature = session.Sign(signingMechanism, privateKeyHandle, pkcs10Generator.GetDataToSign());
@@ -367,7 +365,7 @@ namespace BridaZo.Browser.Extension
 
                 if (!cert.Issuer.Contains(CertIssuer))
                     {
-                        txnResp.TxnOutcome = txnResp.TxnOutcome = "Certificate Import failed. Certificate Issuer is different than Certifying Authority enabled in BridaZo Browser Extension for Certificate Enrollment/Download. Contact your Certifying Authority.";
+                        txnResp.TxnOutcome = "Certificate Import failed. Certificate Issuer is different than Certifying Authority enabled in BridaZo Browser Extension for Certificate Enrollment/Download. Contact your Certifying Authority.";
                         txnResp.IsSuccess = false;
                         return (txnResp);
                     }

@@ -357,7 +357,7 @@ namespace BridaZo.Browser.Extension
 
 				// Create SignaturePolicyId
 				Asn1.Esf.SignaturePolicyId signaturePolicyId = new Asn1.Esf.SignaturePolicyId(
-					Asn1.DerObjectIdentifier.GetInstance(new Asn1.DerObjectIdentifier(sigAttribs.signedAttrib.SignaturePolicyID)), otherHashAlgAndValue, qualInfo);
+					new Asn1.DerObjectIdentifier(sigAttribs.signedAttrib.SignaturePolicyID), otherHashAlgAndValue, qualInfo);
 
 				// Create SignaturePolicyIdentifier
 				Asn1.DerObjectIdentifier policyIdentifierOid = new Asn1.DerObjectIdentifier("1.2.840.113549.1.9.16.2.15");

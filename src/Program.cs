@@ -244,12 +244,12 @@ public class Program
 			case "GetPCSCReaders":
 				return WinSCard.GetPCSCReaders(onlyConnected);
 			case "GenCSR":
-				if ((PKCS11Lib).StartsWith("Microsoft"))
+				if (PKCS11Lib.StartsWith("Microsoft"))
 					return MSCertDownloader.GenCertSignRequest(PKCS11Lib, certSubject, (int)keyBits, hashAlgorithm, extensions);
 				else
 					return PKCS11CertDownloader.GenCertSignRequest(PKCS11Lib, certSubject, keyBits, hashAlgorithm, forceUserPinChangeIfDefault, extensions);
 			case "ImportCER":
-				if ((PKCS11Lib).StartsWith("Microsoft"))
+				if (PKCS11Lib.StartsWith("Microsoft"))
 					return MSCertDownloader.ImportCertificate(PKCS11Lib, certIssuer, B64Data);
 				else
 					return PKCS11CertDownloader.ImportCertificate(PKCS11Lib, certIssuer, B64Data);

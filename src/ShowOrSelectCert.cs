@@ -151,12 +151,12 @@ namespace BridaZo.Browser.Extension
                 else
                 {
                     Tools.WriteLog("Browser: " + Program.UsersBrowser + " ");
-                    return new System.IntPtr(0);
+                    return System.IntPtr.Zero;
                 }
             }
             catch
             {
-                return new System.IntPtr(0);
+                return System.IntPtr.Zero;
             }
         }
     }

@@ -78,7 +78,7 @@ namespace BridaZo.Browser.Extension
                 {
                     for (int itemIdx = 0; itemIdx < lbAlwaysAllowedSites.Items.Count; itemIdx ++)
                     {
-                        lbAlwaysAllowedSites.SetSelected((int)itemIdx, true);
+                        lbAlwaysAllowedSites.SetSelected(itemIdx, true);
                     }
                 }
             }
